@@ -1,0 +1,10 @@
+namespace CloudStorageService
+{
+    /// <summary>
+    /// Optional per-account capabilities queried at runtime.
+    /// </summary>
+    public interface ICloudAccountCapability
+    {
+        bool IsSupportShareFiles();
+    }
+}

@@ -1,0 +1,10 @@
+namespace CloudStorageService
+{
+    /// <summary>
+    /// Returns the enterprise domain an entry belongs to.
+    /// </summary>
+    public interface IEDPService
+    {
+        string GetDomain(ICloudEntry cloudEntry);
+    }
+}
