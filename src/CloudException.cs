@@ -276,4 +276,38 @@ namespace CloudStorageService
     {
         public CloudRequestEntityTooLargeException(Exception innerException) : base(null, innerException) { }
     }
+
+    /// <summary>
+    /// Shaped like FileNotFoundException(message, fileName, inner); the name alone gives the
+    /// base's message with the name in it.
+    /// </summary>
+    public class CloudFileNotFoundException : FileNotFoundException, ICloudException
+    {
+        public CloudFileNotFoundException(string fileName) : base(null, fileName) { }
+        public CloudFileNotFoundException(string fileName, Exception innerException) : base(null, fileName, innerException) { }
+        public CloudFileNotFoundException(string message, string fileName, Exception innerException) : base(message, fileName, innerException) { }
+        public CloudFileNotFoundException(Exception innerException) : base(null, innerException) { }
+    }
+
+    public class CloudInvaildFileNameException : IOException, ICloudException
+    {
+        public CloudInvaildFileNameException() { }
+        public CloudInvaildFileNameException(string message, Exception innerException) : base(message, innerException) { }
+    }
+
+    public class CloudDuplicateFileNameException : IOException, ICloudException
+    {
+        public CloudDuplicateFileNameException(string message, Exception innerException) : base(message, innerException) { }
+        public CloudDuplicateFileNameException(Exception innerException) : base(null, innerException) { }
+    }
+
+    /// <summary>
+    /// An error the service reported that no other exception maps; without a message, the
+    /// service's code is the message.
+    /// </summary>
+    public class CloudUnknownException : IOException, ICloudException
+    {
+        public CloudUnknownException(string message, Exception innerException) : base(message, innerException) { }
+        public CloudUnknownException(string message, string code, Exception innerException) : base(message ?? code, innerException) { }
+    }
 }

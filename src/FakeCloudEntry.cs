@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace CloudStorageService
@@ -75,6 +76,14 @@ namespace CloudStorageService
         }
 
         /// <summary>
+        /// A placeholder allows no operation.
+        /// </summary>
+        public EntryCapability Capability
+        {
+            get { return EntryCapability.None; }
+        }
+
+        /// <summary>
         /// All storage operations throw synchronously instead of returning a faulted task, so
         /// callers must not invoke them on a placeholder.
         /// </summary>
@@ -93,7 +102,37 @@ namespace CloudStorageService
             throw new NotSupportedException();
         }
 
-        public Task Delete()
+        public Task<ICloudEntry> Copy(ICloudFolder folder)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<ICloudEntry> Move(ICloudFolder folder, string name)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<ICloudEntry> Copy(ICloudFolder folder, string name)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task Delete(CancellationToken cancellationToken = new CancellationToken())
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task MoveToRecycleBin(IntPtr owner, CancellationToken cancellationToken = new CancellationToken())
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<ICloudEntry> Restore()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task TrashDelete(CancellationToken cancellationToken = default(CancellationToken))
         {
             throw new NotSupportedException();
         }

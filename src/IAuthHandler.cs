@@ -33,7 +33,7 @@ namespace CloudStorageService
         Task<string> RunLocalCallbackServer(Uri callback, CancellationToken cancellationToken, out Uri local, int localPort);
 
         // general web auth
-        Task<string> WebAuthenticate(Uri request, Uri callback, int width, int height, WebAuthenticationMode mode, CancellationToken cancellationToken, string title = null, IntPtr owner = default(IntPtr));
+        Task<string> WebAuthenticate(Uri request, Uri callback, int width, int height, WebAuthenticationMode mode, CancellationToken cancellationToken = default(CancellationToken), string title = null, IntPtr owner = default(IntPtr));
 
         /// <summary>
         /// The login action receives the values entered in the dialog and returns the resulting

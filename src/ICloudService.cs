@@ -29,6 +29,7 @@ namespace CloudStorageService
         Favorites        = 0x1000,
         HomeGroup        = 0x2000,
         CustomFolder     = 0x4000,
+        Sync             = 0x8000,
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using CloudStorageService.OAuth;
-using CloudStorageService.Extensions;
 using System.Runtime.Serialization.Json;
 
 namespace CloudStorageService.GoogleDrive

@@ -18,15 +18,15 @@ namespace CloudStorageService.GoogleDrive
         /// Offline access plus a forced prompt asks Google to issue a refresh token on every
         /// sign-in, not only the first.
         /// </summary>
-        const string ExtraAuthParam = "&access_type=offline&approval_prompt=force";
+        internal const string ExtraAuthParam = "&access_type=offline&approval_prompt=force";
         #endregion
 
         public static OAuth2.OAuth2Config CreateConfig(string clientId, string secret, string callbackURL)
         {
-            return new OAuth2.OAuth2Config(AuthURL, TokenURL, callbackURL, clientId, secret,
+            return new OAuth2.OAuth2Config(AuthURL, TokenURL, null, callbackURL, clientId, SecureStringOperations.WZSecString.ToWZSecString(secret),
                 new[] { EmailScope, ProfileScope, 
-                        "https://www.googleapis.com/auth/drive" }, ExtraAuthParam
-                        , 630, 470);
+                        "https://www.googleapis.com/auth/drive" }
+                        , 630, 470, false);
         }
         
         public static Task RevokeRefreshToken(string refreshToken)

@@ -124,7 +124,7 @@ namespace CloudStorageService.OAuth2
                         // Rewind first so the zeroing covers the whole buffer, not just what
                         // follows the last write position.
                         stream.Seek(0, SeekOrigin.Begin);
-                        stream.ZeroStream();
+                        StreamOperations.ZeroStream(stream);
                         tcs.SetResult(token);
                     }
                     catch (AggregateException e)

@@ -17,7 +17,7 @@ namespace SecureStringOperations
         /// Markers beyond the secret count become empty, and extra secrets are ignored. For
         /// example, {"p":"[%]"} with one secret gives {"p":"&lt;secret&gt;"}.
         /// </summary>
-        public static MemoryStream CreateStreamWithSecretData(string pattern, WZSecString[] secretData)
+        public static MemoryStream CreateStreamWithSecretData(string pattern, params WZSecString[] secretData)
         {
             string[] bufferParts = pattern.Split(new string[] { "[%]" }, StringSplitOptions.None);
             // Starting capacity allows 255 bytes per secret. The stream grows if a secret is
@@ -188,6 +188,18 @@ namespace SecureStringOperations
             WZSecString ret = WZSecString.UTF8ByteArrayToWZSecString(utf8Bytes);
             Array.Clear(utf8Bytes, 0, utf8Bytes.Length);
             return ret;
+        }
+
+        /// <summary>
+        /// Sets the field whose data member name is dataMemberName. The write goes to a boxed copy
+        /// that is then copied back through ref, so it also reaches a struct.
+        /// </summary>
+        private static void AssignToVal<T>(string dataMemberName, WZSecString value, ref T target)
+        {
+            FieldInfo field = typeof(T).GetFields().First(f => GetDataMemberName(f) == dataMemberName);
+            object boxed = target;
+            field.SetValue(boxed, value);
+            target = (T)boxed;
         }
 
         /// <summary>

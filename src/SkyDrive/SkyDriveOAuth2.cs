@@ -28,10 +28,10 @@ namespace CloudStorageService.SkyDrive
         {
             // Offline access is requested so a refresh token is issued; the last two numbers are
             // passed as window size values.
-            return new OAuth2.OAuth2Config(AuthURL, TokenURL, callbackURL, clientId, secret,
+            return new OAuth2.OAuth2Config(AuthURL, TokenURL, null, callbackURL, clientId, SecureStringOperations.WZSecString.ToWZSecString(secret),
                                             new[] { BasicScope, OfflineAccessScope, EmailScope, 
                                             "wl.skydrive_update", 
-                                            "wl.contacts_skydrive", }, string.Empty, 520, 770);
+                                            "wl.contacts_skydrive", }, 520, 770, false);
         }
     }
 }

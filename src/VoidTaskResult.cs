@@ -1,0 +1,9 @@
+namespace CloudStorageService
+{
+    /// <summary>
+    /// The result type of a TaskCompletionSource that completes a plain Task.
+    /// </summary>
+    public struct VoidTaskResult
+    {
+    }
+}
