@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Net;
 using CloudStorageService.OAuth;
-using CloudStorageService.Extensions;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.IO;
@@ -26,11 +25,14 @@ namespace CloudStorageService.Dropbox
             return req.GetJsonResponse<AccountInfo>(AccountInfoSerializer);
         }
 
-        public static Task Download(string filePath, Func<long, Stream, Task> streamAction, OAuthService oauth)
+        public static Task Download(string filePath, Func<long, Stream, Task> streamAction, OAuthService oauth, long rangeOffset = 0, long rangeSize = -1)
         {
             // EscapeDataString escapes the slashes too, so "/Docs/a b.txt" is sent as
             // "%2FDocs%2Fa%20b.txt" after "/files/dropbox".
             var req = oauth.CreateHttp("https://api-content.dropbox.com/1/files/dropbox" + Uri.EscapeDataString(filePath));
+            // A rangeSize of -1 means the whole file; otherwise only that byte range is asked for.
+            if (rangeSize != -1)
+                req.AddRange(rangeOffset, rangeOffset + rangeSize - 1);
             return Task.Factory.StartNewTCS(tcs =>
             {
                 // The continuation only copies the outcome onto tcs, so it runs on the completing
@@ -346,7 +348,7 @@ namespace CloudStorageService.Dropbox
                                                             }
                                                             else if (error.error.StartsWith("The max filename length is 255 characters"))
                                                             {
-                                                                tcs.TrySetException(new CloudPathTooLongException(error.error, webException));
+                                                                tcs.TrySetException(new CloudNameTooLongException(error.error, webException));
                                                                 return;
                                                             }
                                                             // Reached only when no known message matched. A 403
@@ -572,7 +574,7 @@ namespace CloudStorageService.Dropbox
                                                             }
                                                             else if (error.error.StartsWith("The max filename length is 255 characters"))
                                                             {
-                                                                tcs.TrySetException(new CloudPathTooLongException(error.error, webException));
+                                                                tcs.TrySetException(new CloudNameTooLongException(error.error, webException));
                                                                 return;
                                                             }
                                                             // 403 and 404 get their own types. 406 and every

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace CloudStorageService.Dropbox
@@ -84,6 +85,20 @@ namespace CloudStorageService.Dropbox
             get { return _modifiedTime; }
         }
 
+        public EntryCapability Capability
+        {
+            get
+            {
+                // There is no recycle bin, so MoveToRecycleBin and Restore are never offered; the
+                // root can only take new entries.
+                if (_path.Length == 0)
+                    return EntryCapability.NewFolder;
+                var capability = EntryCapability.Delete | EntryCapability.Rename | EntryCapability.MoveFile | EntryCapability.CopyFile |
+                                 EntryCapability.MoveFolder | EntryCapability.CopyFolder | EntryCapability.ShareLink;
+                return this is ICloudFolder ? capability | EntryCapability.NewFolder : capability;
+            }
+        }
+
         public Task Load()
         {
             // Passing _hash lets the server answer "not modified", which arrives as a null file
@@ -120,6 +135,7 @@ namespace CloudStorageService.Dropbox
         {
             _loaded = true;
             _modifiedTime = Convert.ToDateTime(file.modified);
+            _hash = file.hash;
         }
 
         public Task<ICloudEntry> Rename(string name)
@@ -178,7 +194,50 @@ namespace CloudStorageService.Dropbox
             });
         }
 
-        public Task Delete()
+        public Task<ICloudEntry> Move(ICloudFolder folder, string name)
+        {
+            if (_path.Length == 0)
+                throw new NotSupportedException("Can not move root folder");
+
+            // One request straight to the new path: moving "/a/x" into "/b" as "y" gives "/b/y".
+            string newPath = ((DropboxFolder)folder)._path + '/' + name;
+            if (String.Equals(_path, newPath, StringComparison.OrdinalIgnoreCase))
+            {
+                return Task<ICloudEntry>.Factory.CompletedTask(this);
+            }
+            return Task<ICloudEntry>.Factory.StartNewTCS((tcs) =>
+            {
+                DropboxAPI.Move(_path, newPath, _oauth)
+                    .ContinueWithTCS(tcs, (file) =>
+                {
+                    _loaded = false;
+                    tcs.SetResult(CreateDropBoxEntry(file, _oauth));
+                });
+            });
+        }
+
+        public Task<ICloudEntry> Copy(ICloudFolder folder)
+        {
+            return Copy(folder, Name);
+        }
+
+        public Task<ICloudEntry> Copy(ICloudFolder folder, string name)
+        {
+            if (_path.Length == 0)
+                throw new NotSupportedException("Can not copy root folder");
+
+            string newPath = ((DropboxFolder)folder)._path + '/' + name;
+            return Task<ICloudEntry>.Factory.StartNewTCS((tcs) =>
+            {
+                DropboxAPI.Copy(_path, newPath, _oauth)
+                    .ContinueWithTCS(tcs, (file) =>
+                {
+                    tcs.SetResult(CreateDropBoxEntry(file, _oauth));
+                });
+            });
+        }
+
+        public Task Delete(CancellationToken cancellationToken = new CancellationToken())
         {
             // Root checks throw synchronously rather than returning a faulted task.
             if (_path.Length == 0)
@@ -198,6 +257,22 @@ namespace CloudStorageService.Dropbox
         public Task<Uri> GetSharedLink()
         {
             return DropboxAPI.Shares(_path, _oauth);
+        }
+
+        // The store has no recycle bin.
+        public Task MoveToRecycleBin(IntPtr owner, CancellationToken cancellationToken = new CancellationToken())
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<ICloudEntry> Restore()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task TrashDelete(CancellationToken cancellationToken = default(CancellationToken))
+        {
+            throw new NotSupportedException();
         }
 
         #endregion

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using CloudStorageService.OAuth;
 
@@ -27,17 +28,19 @@ namespace CloudStorageService.Dropbox
 			_fileSize = file.bytes;
 		}
 
-		public Task ReadStream(Func<long, Stream, Task> readAction)
+		public Task ReadStream(Func<long, Stream, Task> readAction, long rangeOffset, long rangeSize, CancellationToken cancellationToken)
 		{
-			return DropboxAPI.Download(_path, readAction, _oauth);
+			return DropboxAPI.Download(_path, readAction, _oauth, rangeOffset, rangeSize);
 		}
 
 		/// <summary>
 		/// The upload call receives length together with the callback that writes the content.
 		/// </summary>
-		public Task WriteStream(long length, Func<long, Stream, Task> writeAction)
+		public Task<ICloudFile> WriteStream(long length, Func<long, Stream, Task> writeAction, CancellationToken cancellationToken)
 		{
-			return DropboxAPI.Upload(_path, length, writeAction, _oauth);
+			return Task<ICloudFile>.Factory.StartNewTCS(tcs =>
+				DropboxAPI.Upload(_path, length, writeAction, _oauth)
+					.ContinueWithTCS(tcs, file => tcs.SetResult(new DropboxFile(file, _oauth))));
 		}
 	}
 }

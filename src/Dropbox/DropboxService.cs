@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace CloudStorageService.Dropbox
@@ -16,11 +17,37 @@ namespace CloudStorageService.Dropbox
 
         #region ICloudService Members
 
+        public CloudCapability GetCapability()
+        {
+            // Paths are compared ignoring case.
+            return CloudCapability.IgnoreCase;
+        }
+
         public KnownFolderKey SupportedFolders
         {
-            // Advertised here, yet GetKnownFolder below throws for each of these; only Root
-            // returns a folder.
-            get { return KnownFolderKey.MyDocuments | KnownFolderKey.MyPhotos | KnownFolderKey.PublicDocuments; }
+            // Only Root, the one key GetKnownFolder below returns a folder for.
+            get { return KnownFolderKey.Root; }
+        }
+
+        // The store has no trash.
+        public bool IsEmptyTrashSupport
+        {
+            get { return false; }
+        }
+
+        public bool SupportGetTrashedItems
+        {
+            get { return false; }
+        }
+
+        public Task EmptyTrash()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<ICloudEntry[]> GetTrashedItems(CancellationToken cancellationToken = default(CancellationToken))
+        {
+            throw new NotSupportedException();
         }
 
         public Task<CloudAccountInfo> GetAccountInfo()
@@ -57,14 +84,14 @@ namespace CloudStorageService.Dropbox
             return Task<ICloudFolder>.Factory.CompletedTask(folder);
         }
 
-        public ICloudFile GetFileById(string fileId)
+        public ICloudFile GetFileById(string fileId, string filename)
         {
             // Ids are paths, so these build unloaded entries without any request; call Load to
             // fetch metadata.
             return new DropboxFile(fileId, this);
         }
 
-        public ICloudFolder GetFolderById(string folderId)
+        public ICloudFolder GetFolderById(string folderId, string foldername)
         {
             return new DropboxFolder(folderId, this);
         }
@@ -84,6 +111,14 @@ namespace CloudStorageService.Dropbox
                     });
                 });
             });
+        }
+
+        /// <summary>
+        /// files_put takes at most 150 MB.
+        /// </summary>
+        public Task<long> GetMaxUploadSize()
+        {
+            return Task<long>.Factory.CompletedTask(150L * 1024 * 1024);
         }
 
         #endregion

@@ -49,7 +49,7 @@ namespace CloudStorageService.GoogleDrive
 			{
 				oauth.CreateHttp(URL + '/' + fileId).ContinueWithTCS(tcs, req =>
 				{
-					req.GetJsonResponse(FileSerializer).ContinueWith(task =>
+					req.GetJsonResponse<File>(FileSerializer).ContinueWith(task =>
 					{
 						switch (task.Status)
 						{
@@ -140,7 +140,7 @@ namespace CloudStorageService.GoogleDrive
 								// Only failures while writing the body are translated below.
 								// Errors from reading the response reach the caller as
 								// GetJsonResponse reports them.
-								req.GetJsonResponse(FileSerializer).CompleteWithTCS(tcs);
+								req.GetJsonResponse<File>(FileSerializer).CompleteWithTCS(tcs);
 								break;
 
 							case TaskStatus.Faulted:
@@ -226,7 +226,7 @@ namespace CloudStorageService.GoogleDrive
 			{
 				oauth.CreateHttp(URL + listQuery).ContinueWithTCS(tcs, req =>
 				{
-					req.GetJsonResponse(FileListSerializer).ContinueWith(task =>
+					req.GetJsonResponse<FileList>(FileListSerializer).ContinueWith(task =>
 					{
 						switch (task.Status)
 						{
@@ -301,14 +301,18 @@ namespace CloudStorageService.GoogleDrive
 
 		/// <summary>
 		/// Streams the content at url through streamAction. A bare IOException, raised when the
-		/// connection drops mid-stream, becomes CloudConnectionClosedException.
+		/// connection drops mid-stream, becomes CloudConnectionClosedException. A byte range
+		/// (rangeSize != -1) is asked for with a Range header; -1 means the whole content.
 		/// </summary>
-		public static Task Download(String url, Func<Int64, Stream, Task> streamAction, OAuth2Service oauth)
+		public static Task Download(String url, Func<Int64, Stream, Task> streamAction, OAuth2Service oauth, Int64 rangeOffset = 0, Int64 rangeSize = -1)
 		{
 			return Task.Factory.StartNewTCS(tcs =>
 			{
 				oauth.CreateHttp(url).ContinueWithTCS(tcs, req =>
 				{
+					if (rangeSize != -1)
+						req.AddRange(rangeOffset, rangeOffset + rangeSize - 1);
+
 					req.GetStreamResponse(streamAction).ContinueWith(task =>
 					{
 						switch (task.Status)
@@ -384,7 +388,7 @@ namespace CloudStorageService.GoogleDrive
 
 								// The response is read only after the whole body has been written,
 								// and it yields the updated File.
-								req.GetJsonResponse(FileSerializer).CompleteWithTCS(tcs);
+								req.GetJsonResponse<File>(FileSerializer).CompleteWithTCS(tcs);
 								break;
 
 							case TaskStatus.Faulted:
@@ -443,7 +447,7 @@ namespace CloudStorageService.GoogleDrive
 
 					req.SetBody(stream).ContinueWithTCS(tcs, () =>
 					{
-						req.GetJsonResponse(FileSerializer).CompleteWithTCS(tcs);
+						req.GetJsonResponse<File>(FileSerializer).CompleteWithTCS(tcs);
 					});
 				});
 			});
@@ -552,7 +556,7 @@ namespace CloudStorageService.GoogleDrive
 						{
 							case TaskStatus.RanToCompletion:
 
-								req.GetJsonResponse(FileSerializer).ContinueWith(task1 =>
+								req.GetJsonResponse<File>(FileSerializer).ContinueWith(task1 =>
 								{
 									switch (task1.Status)
 									{
@@ -665,7 +669,7 @@ namespace CloudStorageService.GoogleDrive
 
 					req.SetStringBody(json.ToString()).ContinueWithTCS(tcs, () =>
 					{
-						req.GetJsonResponse(FileSerializer).CompleteWithTCS(tcs);
+						req.GetJsonResponse<File>(FileSerializer).CompleteWithTCS(tcs);
 					});
 				});
 			});
@@ -707,7 +711,7 @@ namespace CloudStorageService.GoogleDrive
 
 					req.SetStringBody(json.ToString()).ContinueWithTCS(tcs, () =>
 					{
-						req.GetJsonResponse(FileSerializer).CompleteWithTCS(tcs);
+						req.GetJsonResponse<File>(FileSerializer).CompleteWithTCS(tcs);
 					});
 				});
 			});
@@ -746,7 +750,7 @@ namespace CloudStorageService.GoogleDrive
 						{
 							case TaskStatus.RanToCompletion:
 
-								req.GetJsonResponse(FileSerializer).CompleteWithTCS(tcs);
+								req.GetJsonResponse<File>(FileSerializer).CompleteWithTCS(tcs);
 								break;
 
 							case TaskStatus.Faulted:
@@ -808,7 +812,7 @@ namespace CloudStorageService.GoogleDrive
 			{
 				oauth.CreateHttp(AboutURL).ContinueWithTCS(tcs, req =>
 				{
-					req.GetJsonResponse(AboutSerializer).ContinueWith(task =>
+					req.GetJsonResponse<About>(AboutSerializer).ContinueWith(task =>
 					{
 						switch (task.Status)
 						{
@@ -877,7 +881,7 @@ namespace CloudStorageService.GoogleDrive
 			{
 				oauth.CreateHttp(UserInfoURL).ContinueWithTCS(tcs, req =>
 				{
-					req.GetJsonResponse(UserSerializer).ContinueWith(task =>
+					req.GetJsonResponse<User>(UserSerializer).ContinueWith(task =>
 					{
 						switch (task.Status)
 						{

@@ -50,7 +50,7 @@ namespace CloudStorageService.GoogleDrive
             _exportDownloadUrl = new Dictionary<string, Uri>();
             // With no export links the map stays empty, and GetDownloadUrlForGoogleDoc returns
             // null.
-            if (exportLinks != null)
+            if (!exportLinks.Equals(default(ExportLinks)))
             {
                 // A format missing from the response is stored as null, so its lookup yields a
                 // null URL rather than failing.

@@ -1,5 +1,6 @@
 using CloudStorageService.OAuth2;
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 #if BCL
 using System.Net.Http.Headers;
@@ -136,6 +137,20 @@ namespace CloudStorageService.GoogleDrive
             get { return _modifiedDate; }
         }
 
+        /// <summary>
+        /// The trash is reached only by its listing, so MoveToRecycleBin and Restore are not
+        /// offered. GoogleDriveAPI.Copy copies one item, so copy is offered for files only.
+        /// </summary>
+        public EntryCapability Capability
+        {
+            get
+            {
+                return EntryCapability.Delete | EntryCapability.Rename | EntryCapability.ShareLink |
+                       (this is ICloudFolder ? EntryCapability.NewFolder | EntryCapability.MoveFolder
+                                             : EntryCapability.MoveFile | EntryCapability.CopyFile | EntryCapability.Edit);
+            }
+        }
+
         public Task Load()
         {
             Action<TaskCompletionSource<VoidTaskResult>> taskCreator = (tcs) =>
@@ -160,6 +175,7 @@ namespace CloudStorageService.GoogleDrive
         protected virtual void OnLoad(File file)
         {
             _loaded = true;
+            _file = file;
             _name = file.title;
             _modifiedDate = Convert.ToDateTime(file.modifiedDate);
             _createdDate = Convert.ToDateTime(file.createdDate);
@@ -201,24 +217,67 @@ namespace CloudStorageService.GoogleDrive
         {
             Action<TaskCompletionSource<ICloudEntry>> taskCreator = (tcs) =>
             {
+                // An entry built from an id learns its parent id by loading.
+                (_loaded ? Task.Factory.CompletedTask() : Load()).ContinueWithTCS(tcs, () =>
                 GoogleDriveAPI.AddParents(_id, folder.Id, _oauth)
                 .ContinueWithTCS(tcs, file =>
                 {
                     //after add new parent, need remove old parent
-                    GoogleDriveAPI.RemoveParents(_id, _parentFolder.Id, _oauth)
+                    GoogleDriveAPI.RemoveParents(_id, _parentId, _oauth)
                     .ContinueWithTCS(tcs, () =>
                     {
                         _parentFolder = (GoogleDriveFolder)folder;
                         _parentId = folder.Id;
                         tcs.SetResult(this);
                     });
+                }));
+            };
+
+            return Task<ICloudEntry>.Factory.StartNewTCS<ICloudEntry>(taskCreator);
+        }
+
+        public Task<ICloudEntry> Copy(ICloudFolder folder)
+        {
+            Action<TaskCompletionSource<ICloudEntry>> taskCreator = (tcs) =>
+            {
+                GoogleDriveAPI.Copy(_id, folder.Id, _oauth)
+                .ContinueWithTCS(tcs, file =>
+                {
+                    tcs.SetResult(CreateGoogleDriveEntry(file, folder as GoogleDriveFolder, folder.Id, _oauth));
                 });
             };
 
             return Task<ICloudEntry>.Factory.StartNewTCS<ICloudEntry>(taskCreator);
         }
 
-        public Task Delete()
+        public Task<ICloudEntry> Move(ICloudFolder folder, string name)
+        {
+            return RenameAfter(Move(folder), name);
+        }
+
+        public Task<ICloudEntry> Copy(ICloudFolder folder, string name)
+        {
+            return RenameAfter(Copy(folder), name);
+        }
+
+        /// <summary>
+        /// The entry that moveOrCopy gives is renamed when its name is not the wanted one.
+        /// </summary>
+        private static Task<ICloudEntry> RenameAfter(Task<ICloudEntry> moveOrCopy, string name)
+        {
+            return Task<ICloudEntry>.Factory.StartNewTCS<ICloudEntry>(tcs =>
+            {
+                moveOrCopy.ContinueWithTCS(tcs, entry =>
+                {
+                    if (entry.Name == name)
+                        tcs.SetResult(entry);
+                    else
+                        entry.Rename(name).CompleteWithTCS(tcs);
+                });
+            });
+        }
+
+        public Task Delete(CancellationToken cancellationToken = new CancellationToken())
         {
             Action<TaskCompletionSource<VoidTaskResult>> taskCreator = (tcs) =>
             {
@@ -237,6 +296,21 @@ namespace CloudStorageService.GoogleDrive
         public Task<Uri> GetSharedLink()
         {
             return GoogleDriveAPI.ShareReadLink(_id, _oauth);
+        }
+
+        public Task MoveToRecycleBin(IntPtr owner, CancellationToken cancellationToken = new CancellationToken())
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<ICloudEntry> Restore()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task TrashDelete(CancellationToken cancellationToken = default(CancellationToken))
+        {
+            throw new NotSupportedException();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using CloudStorageService.OAuth2;
 
@@ -60,20 +61,29 @@ namespace CloudStorageService.GoogleDrive
 
         /// <summary>
         /// Refreshes the size and the download URL on top of the base fields. _mimeType and the
-        /// export config keep the values set at construction.
+        /// export config keep the values set at construction; an entry built from an id takes
+        /// them from its first load.
         /// </summary>
         protected override void OnLoad(File file)
         {
             base.OnLoad(file);
             _fileSize = file.fileSize;
             _downloadURL = file.downloadUrl;
+            if (_googleDocExportLinksConfig == null)
+            {
+                _mimeType = file.mimeType;
+                _googleDocExportLinksConfig = new GoogleDriveDocExportLinksConfig(file.exportLinks);
+            }
         }
 
-        public Task ReadStream(Func<long, Stream, Task> readAction)
+        /// <summary>
+        /// A byte range (rangeSize != -1) is asked for with a Range header; -1 reads the whole file.
+        /// </summary>
+        public Task ReadStream(Func<long, Stream, Task> readAction, long rangeOffset, long rangeSize, CancellationToken cancellationToken)
         {           
             
             string downloadUrl = GetDownloadUrl();
-            return GoogleDriveAPI.Download(downloadUrl, readAction, _oauth);
+            return GoogleDriveAPI.Download(downloadUrl, readAction, _oauth, rangeOffset, rangeSize);
         }
 
         /// <summary>
@@ -125,21 +135,21 @@ namespace CloudStorageService.GoogleDrive
         /// <param name="length"></param>
         /// <param name="writeAction"></param>
         /// <returns></returns>
-        public Task WriteStream(long length, Func<long, Stream, Task> writeAction)
+        public Task<ICloudFile> WriteStream(long length, Func<long, Stream, Task> writeAction, CancellationToken cancellationToken)
         {
             // _loaded is cleared before the upload's outcome is passed to tcs, so callers must
             // Load() again to see the new metadata.
-            Action<TaskCompletionSource<VoidTaskResult>> taskCreator = (tcs) =>
+            Action<TaskCompletionSource<ICloudFile>> taskCreator = (tcs) =>
             {
                 GoogleDriveAPI.Upload(Id, length, writeAction, _oauth)
                 .ContinueWithTCSTask(tcs, (task) =>
                 {
                     _loaded = false;
-                    task.TransferToTCS(tcs);
+                    task.ContinueWithTCS(tcs, file => tcs.SetResult(this));
                 });
             };
 
-            return Task.Factory.StartNewTCS(taskCreator);
+            return Task<ICloudFile>.Factory.StartNewTCS(taskCreator);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CloudStorageService.OAuth2;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace CloudStorageService.GoogleDrive
@@ -11,7 +12,7 @@ namespace CloudStorageService.GoogleDrive
     /// Folder over a drive entry; listing, searching and creating are all asynchronous and complete
     /// through a TaskCompletionSource.
     /// </summary>
-    class GoogleDriveFolder : GoogleDriveEntry,ICloudFolder
+    class GoogleDriveFolder : GoogleDriveEntry,ICloudFolder, ICloudFolderFind
     {
         protected File Directoryinfo
         {
@@ -49,7 +50,7 @@ namespace CloudStorageService.GoogleDrive
 
         }
 
-        public Task<ICloudEntry[]> List()
+        public Task<ICloudEntry[]> List(CancellationToken cancellationToken = default(CancellationToken))
         {  
             // Faults and cancellation from Find are propagated to tcs by ContinueWithTCS; only the
             // success path is handled here.
@@ -64,7 +65,7 @@ namespace CloudStorageService.GoogleDrive
             }); 
         }
 
-        public Task<ICloudFile> CreateFile(string name)
+        public Task<ICloudFile> CreateFile(string name, CancellationToken cancellationToken)
         {
             return TaskFactoryExtension.StartNewTCS<ICloudFile>(Task<ICloudFile>.Factory, tcs => 
             {
@@ -77,7 +78,7 @@ namespace CloudStorageService.GoogleDrive
             });
         }
 
-        public Task<ICloudFolder> CreateFolder(string name)
+        public Task<ICloudFolder> CreateFolder(string name, CancellationToken cancellationToken = default(CancellationToken))
         {
             return TaskFactoryExtension.StartNewTCS<ICloudFolder>(Task<ICloudFolder>.Factory, tcs =>
             {

@@ -266,7 +266,7 @@ namespace CloudStorageService.SkyDrive
 																			} else if (ex1.errorDetails.code == "resource_not_found") {
 																				tcs.TrySetException(new CloudFileNotFoundException(ex1.errorDetails.message, null, responseEx));
 																			} else if (ex1.errorDetails.code == "request_parameter_too_large") {
-																				tcs.TrySetException(new CloudPathTooLongException(ex1.errorDetails.message, responseEx));
+																				tcs.TrySetException(new CloudNameTooLongException(ex1.errorDetails.message, responseEx));
 																			} else {
 																				tcs.TrySetException(new CloudUnknownException(ex1.errorDetails.message, ex1.errorDetails.code, responseEx));
 																			}
@@ -408,7 +408,7 @@ namespace CloudStorageService.SkyDrive
 																			} else if (cd.errorDetails.code == "resource_not_found") {
 																				tcs.TrySetException(new CloudFileNotFoundException(cd.errorDetails.message, null, responseEx));
 																			} else if (cd.errorDetails.code == "request_parameter_too_large") {
-																				tcs.TrySetException(new CloudPathTooLongException(cd.errorDetails.message, responseEx));
+																				tcs.TrySetException(new CloudNameTooLongException(cd.errorDetails.message, responseEx));
 																			} else {
 																				tcs.TrySetException(new CloudUnknownException(cd.errorDetails.message, cd.errorDetails.code, responseEx));
 																			}
@@ -498,16 +498,18 @@ namespace CloudStorageService.SkyDrive
 		/// <summary>
 		/// streamAction receives what is presumably the content length together with the response
 		/// stream. The returned task completes only after the Task returned by streamAction has
-		/// completed.
+		/// completed. A rangeSize other than -1 asks for that many bytes from rangeOffset.
 		/// </summary>
-		static public Task Download(string fileId, Func<long, Stream, Task> streamAction, OAuth2Service oauth)
+		static public Task Download(string fileId, Func<long, Stream, Task> streamAction, OAuth2Service oauth, long rangeOffset = 0, long rangeSize = -1)
 		{
 			return Task.Factory.StartNewTCS(tcs => {
 				oauth.CreateHttp(URL + fileId + "/content")
-					.ContinueWithTCS(tcs, req => req
+					.ContinueWithTCS(tcs, req => {
+						if (rangeSize != -1) req.AddRange(rangeOffset, rangeOffset + rangeSize - 1);
+						req
 						.GetStreamResponse(streamAction)
-						.ContinueWithTCS(tcs, () => tcs.TrySetResult())
-					);
+						.ContinueWithTCS(tcs, () => tcs.TrySetResult());
+					});
 			});
 		}
 
@@ -578,10 +580,7 @@ namespace CloudStorageService.SkyDrive
 		static public Task<string> Upload(string fileName, string folderId, long length, Func<long, Stream, Task> streamAction, OAuth2Service oauth)
 		{
 			return Task<string>.Factory.StartNewTCS(tcs => {
-				// '%' and '#' are pre-escaped before EscapeDataString, which then escapes the '%'
-				// signs again. For example, "a#b" becomes "a%23b" and then "a%2523b". A file name
-				// holding '%' or '#' therefore reaches the service doubly escaped.
-				oauth.CreateHttp(URL + folderId + "/files/" + Uri.EscapeDataString(fileName.Replace("%", "%25").Replace("#", "%23")))
+				oauth.CreateHttp(URL + folderId + "/files/" + Uri.EscapeDataString(fileName))
 					.ContinueWithTCS(tcs, req => {
 						req.Method = "PUT";
 						req
@@ -619,7 +618,7 @@ namespace CloudStorageService.SkyDrive
 		static public Task<string> Upload(string fileName, string folderId, Stream stream, OAuth2Service oauth)
 		{
 			return Task<string>.Factory.StartNewTCS(tcs => {
-				oauth.CreateHttp(URL + folderId + "/files/" + Uri.EscapeDataString(fileName.Replace("%", "%25").Replace("#", "%23")))
+				oauth.CreateHttp(URL + folderId + "/files/" + Uri.EscapeDataString(fileName))
 					.ContinueWithTCS(tcs, req => {
 						req.Method = "PUT";
 						req

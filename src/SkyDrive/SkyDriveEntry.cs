@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace CloudStorageService.SkyDrive
@@ -72,6 +73,18 @@ namespace CloudStorageService.SkyDrive
             get { return _modifiedTime; }
         }
 
+        /// <summary>
+        /// SkyDrive has no recycle bin here, so MoveToRecycleBin and Restore are not offered.
+        /// </summary>
+        public virtual EntryCapability Capability
+        {
+            get
+            {
+                return EntryCapability.Delete | EntryCapability.Rename | EntryCapability.MoveFile | EntryCapability.CopyFile |
+                       EntryCapability.MoveFolder | EntryCapability.ShareLink;
+            }
+        }
+
         public Task Load()
         {
             return Task.Factory.StartNewTCS((tcs) =>
@@ -128,7 +141,46 @@ namespace CloudStorageService.SkyDrive
             });
         }
 
-        public Task Delete()
+        public Task<ICloudEntry> Copy(ICloudFolder folder)
+        {
+            return Task<ICloudEntry>.Factory.StartNewTCS((tcs) =>
+            {
+                SkyDriveAPI.Copy(_id, folder.Id, _oauth)
+                    .ContinueWithTCS(tcs, (file) =>
+                {
+                    tcs.SetResult(CreateSkyDriveEntry(file, _oauth));
+                });
+            });
+        }
+
+        public Task<ICloudEntry> Move(ICloudFolder folder, string name)
+        {
+            return RenameAfter(Move(folder), name);
+        }
+
+        public Task<ICloudEntry> Copy(ICloudFolder folder, string name)
+        {
+            return RenameAfter(Copy(folder), name);
+        }
+
+        /// <summary>
+        /// The entry that moveOrCopy gives is renamed when its name is not the wanted one.
+        /// </summary>
+        private static Task<ICloudEntry> RenameAfter(Task<ICloudEntry> moveOrCopy, string name)
+        {
+            return Task<ICloudEntry>.Factory.StartNewTCS((tcs) =>
+            {
+                moveOrCopy.ContinueWithTCS(tcs, (entry) =>
+                {
+                    if (entry.Name == name)
+                        tcs.SetResult(entry);
+                    else
+                        entry.Rename(name).CompleteWithTCS(tcs);
+                });
+            });
+        }
+
+        public Task Delete(CancellationToken cancellationToken = new CancellationToken())
         {
             return Task.Factory.StartNewTCS((tcs) =>
             {
@@ -144,6 +196,21 @@ namespace CloudStorageService.SkyDrive
         public Task<Uri> GetSharedLink()
         {
             return SkyDriveAPI.ShareReadLink(_id, _oauth);
+        }
+
+        public Task MoveToRecycleBin(IntPtr owner, CancellationToken cancellationToken = new CancellationToken())
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<ICloudEntry> Restore()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task TrashDelete(CancellationToken cancellationToken = default(CancellationToken))
+        {
+            throw new NotSupportedException();
         }
 
         #endregion

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using CloudStorageService.OAuth2;
 
@@ -18,12 +19,17 @@ namespace CloudStorageService.SkyDrive
         {
         }
 
+        public override EntryCapability Capability
+        {
+            get { return base.Capability | EntryCapability.NewFolder; }
+        }
+
         #region Implement IFolder
 
         /// <summary>
         /// Lists the direct children of this folder.
         /// </summary>
-        public Task<ICloudEntry[]> List()
+        public Task<ICloudEntry[]> List(CancellationToken cancellationToken = default(CancellationToken))
         {
             Action<TaskCompletionSource<ICloudEntry[]>> taskCreator = tcs =>
             {
@@ -76,7 +82,7 @@ namespace CloudStorageService.SkyDrive
         /// </summary>
         /// <param name="name">file name</param>
         /// <returns>file metadata</returns>
-        public Task<ICloudFile> CreateFile(string name)
+        public Task<ICloudFile> CreateFile(string name, CancellationToken cancellationToken)
         {
             // Creates an empty file by uploading a zero-length MemoryStream. The upload returns
             // the new file's id.
@@ -95,7 +101,7 @@ namespace CloudStorageService.SkyDrive
         /// </summary>
         /// <param name="name">folder name</param>
         /// <returns></returns>
-        public Task<ICloudFolder> CreateFolder(string name)
+        public Task<ICloudFolder> CreateFolder(string name, CancellationToken cancellationToken = default(CancellationToken))
         {
             // The folder is built from the metadata returned by the create request.
             Action<TaskCompletionSource<ICloudFolder>> taskCreator = tcs =>
@@ -116,7 +122,7 @@ namespace CloudStorageService.SkyDrive
         /// <param name="length">content length</param>
         /// <param name="writeAction">use System.IO.Stream.WriteAsync() write data to the stream,  you don't have to close the stream</param>
         /// <returns></returns>
-        public Task<ICloudFile> CreateFileWriteStream(string name, long length, Func<long, Stream, Task> writeAction)
+        public Task<ICloudFile> CreateFileWriteStream(string name, long length, Func<long, Stream, Task> writeAction, CancellationToken cancellationToken)
         {
             Action<TaskCompletionSource<ICloudFile>> taskCreator = (tcs) =>
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using CloudStorageService.OAuth2;
 
@@ -16,6 +17,45 @@ namespace CloudStorageService.SkyDrive
         }
 
         #region Implement ICloudService
+
+        /// <summary>
+        /// Names differing only in case are the same name, and a folder holds one entry per name.
+        /// </summary>
+        public CloudCapability GetCapability()
+        {
+            return CloudCapability.IgnoreCase;
+        }
+
+        /// <summary>
+        /// SkyDrive keeps no trash this service can reach.
+        /// </summary>
+        public bool IsEmptyTrashSupport
+        {
+            get { return false; }
+        }
+
+        public bool SupportGetTrashedItems
+        {
+            get { return false; }
+        }
+
+        public Task EmptyTrash()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<ICloudEntry[]> GetTrashedItems(CancellationToken cancellationToken = default(CancellationToken))
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// A single upload request takes at most 100 MB.
+        /// </summary>
+        public Task<long> GetMaxUploadSize()
+        {
+            return Task<long>.Factory.CompletedTask(100L * 1024 * 1024);
+        }
 
         public string CloudServiceName
         {
@@ -48,6 +88,7 @@ namespace CloudStorageService.SkyDrive
                     {
                         userName = user.name,
                         email = user.emails.account,
+                        userId = user.id,
                     };
                 });
         }
@@ -95,12 +136,12 @@ namespace CloudStorageService.SkyDrive
         /// <summary>
         /// No request is made here. The entry is built from the id alone.
         /// </summary>
-        public ICloudFile GetFileById(string fileId)
+        public ICloudFile GetFileById(string fileId, string filename)
         {
             return new SkyDriveFile(fileId, this);
         }
 
-        public ICloudFolder GetFolderById(string folderId)
+        public ICloudFolder GetFolderById(string folderId, string foldername)
         {
             return new SkyDriveFolder(folderId, this);
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using System.ServiceModel.Web;
 using System.IO;
 using System.Security.Cryptography;
 using System.Resources;
@@ -18,6 +17,8 @@ namespace CloudStorageService.SkyDrive
     [DataContract]
     internal class User
     {
+        [DataMember(Name = "id")]
+        public string id = null;
         [DataMember(Name = "name")]
         public string name = null;
         [DataMember(Name = "emails")]

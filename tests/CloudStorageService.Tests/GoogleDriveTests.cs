@@ -1,0 +1,179 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using CloudStorageService.Stubs;
+using Xunit;
+
+namespace CloudStorageService.Tests
+{
+    /// <summary>
+    /// The jobs of DESIGN.md on Google Drive, through CloudServiceFactory and the stubs.
+    /// </summary>
+    public class GoogleDriveTests
+    {
+        readonly StubServer _server = StubServer.Start();
+
+        static async Task<ICloudService> SignIn()
+        {
+            var service = CloudServiceFactory.GoogleDrive(new StubAuthHandler());
+            await service.Login();
+            return service;
+        }
+
+        static async Task<ICloudFolder> NewFolder(ICloudService service)
+        {
+            var root = await service.GetKnownFolder(KnownFolderKey.Root);
+            return await root.CreateFolder("t-" + Guid.NewGuid().ToString("N"));
+        }
+
+        static Task<ICloudFile> Upload(ICloudFolder folder, string name, string text)
+        {
+            return folder.Upload(name, new MemoryStream(Encoding.UTF8.GetBytes(text)), CancellationToken.None, null, null);
+        }
+
+        static async Task<string> Download(ICloudFile file, long offset = 0, long size = -1)
+        {
+            var output = new MemoryStream();
+            await file.Download(output, CancellationToken.None, null, offset, size, false);
+            return Encoding.UTF8.GetString(output.ToArray());
+        }
+
+        static async Task<string[]> Names(ICloudFolder folder)
+        {
+            return (await folder.List()).Select(e => e.Name).OrderBy(n => n).ToArray();
+        }
+
+        [Fact]
+        public async Task AccountQuotaAndFlags()
+        {
+            var service = await SignIn();
+            var account = await service.GetAccountInfo();
+            Assert.Equal(new[] { "Stub User", "user@example.com", "stub-user" }, new[] { account.userName, account.email, account.userId });
+
+            var before = await service.GetQuota();
+            await Upload(await NewFolder(service), "q.txt", "12345");
+            var after = await service.GetQuota();
+            Assert.Equal(before.used + 5, after.used);
+            Assert.Equal(after.total - after.used, after.available);
+
+            Assert.True(await service.GetMaxUploadSize() > 0);
+            Assert.True(service.GetCapability(CloudCapability.FindFile));
+            Assert.Equal(KnownFolderKey.Share | KnownFolderKey.Trash, service.SupportedFolders);
+            Assert.True(service.SupportGetTrashedItems);
+            Assert.False(service.IsEmptyTrashSupport);
+            await Assert.ThrowsAsync<NotSupportedException>(() => service.EmptyTrash());
+        }
+
+        [Fact]
+        public async Task CreateUploadListAndDownload()
+        {
+            var service = await SignIn();
+            var folder = await NewFolder(service);
+            var empty = await folder.CreateFile("empty.txt", CancellationToken.None);
+            Assert.Equal(0, empty.FileSize);
+            await folder.CreateFolder("sub");
+            var file = await Upload(folder, "data.txt", "0123456789");
+            Assert.Equal(new[] { "data.txt", "empty.txt", "sub" }, await Names(folder));
+
+            Assert.Equal("0123456789", await Download(file));
+            Assert.Equal("3456", await Download(file, 3, 4));
+
+            // Upload to an existing file replaces its content.
+            await empty.Upload(new MemoryStream(Encoding.UTF8.GetBytes("filled")), CancellationToken.None, null, null);
+            await empty.Load();
+            Assert.Equal(6, empty.FileSize);
+            Assert.Equal("filled", await Download(empty));
+        }
+
+        [Fact]
+        public async Task RenameMoveCopyDelete()
+        {
+            var service = await SignIn();
+            var a = await NewFolder(service);
+            var b = await a.CreateFolder("b");
+            var file = (ICloudFile)await (await Upload(a, "f.txt", "body")).Rename("g.txt");
+            Assert.Equal("g.txt", file.Name);
+
+            var copy = await file.Copy(b, "h.txt");
+            Assert.Equal("h.txt", copy.Name);
+            Assert.Equal("body", await Download((ICloudFile)copy));
+
+            var moved = await file.Move(b, "i.txt");
+            Assert.Equal(new[] { "b" }, await Names(a));
+            Assert.Equal(new[] { "h.txt", "i.txt" }, await Names(b));
+
+            await moved.Delete();
+            Assert.Equal(new[] { "h.txt" }, await Names(b));
+            await Assert.ThrowsAsync<CloudFileNotFoundException>(() => moved.Delete());
+
+            Assert.False(copy.GetCapability(EntryCapability.MoveToRecycleBin | EntryCapability.Restore));
+            await Assert.ThrowsAsync<NotSupportedException>(() => copy.MoveToRecycleBin(IntPtr.Zero));
+        }
+
+        [Fact]
+        public async Task ShareLinkOpensTheFile()
+        {
+            var service = await SignIn();
+            var file = await Upload(await NewFolder(service), "s.txt", "shared text");
+            var link = new Uri("https://docs.google.com/open?id=" + file.Id);
+            var unshared = Assert.Throws<WebException>(() => WebRequest.Create(link).GetResponse());
+            Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)unshared.Response).StatusCode);
+
+            Assert.Equal(link, await file.GetSharedLink());
+            using (var reader = new StreamReader(WebRequest.Create(link).GetResponse().GetResponseStream()))
+                Assert.Equal("shared text", reader.ReadToEnd());
+        }
+
+        [Fact]
+        public async Task FindPathAndParents()
+        {
+            var service = await SignIn();
+            var top = await NewFolder(service);
+            var sub = await top.CreateFolder("sub");
+            await Upload(sub, "O'Neil & co.txt", "x");
+
+            Assert.Single(await top.Find("sub"));
+            Assert.Empty(await top.Find("nothing"));
+            var entry = await service.GetEntryByPath("/" + top.Name + "/sub/O'Neil & co.txt");
+            Assert.Equal(new[] { "My Drive", top.Name, "sub", "O'Neil & co.txt" }, await entry.GetFullPath());
+
+            // An entry built from an id learns its parents by loading.
+            var byId = service.GetFileById(entry.Id, entry.Name);
+            await byId.LoadWithAllParent();
+            Assert.Equal(new[] { "sub", top.Name, "My Drive" }, new[] { byId.Parent.Name, byId.Parent.Parent.Name, byId.Parent.Parent.Parent.Name });
+            Assert.Equal("x", await Download(byId));
+
+            var unloaded = service.GetFileById(entry.Id, entry.Name);
+            await unloaded.Move(top);
+            Assert.Equal(new[] { "O'Neil & co.txt", "sub" }, await Names(top));
+        }
+
+        [Fact]
+        public async Task ShareAndTrashViews()
+        {
+            var service = await SignIn();
+            // GoogleDriveStub starts with one trashed file in the root and one file another user shared.
+            var draft = Assert.Single(await service.GetTrashedItems(), e => e.Name == "Old draft.txt");
+            Assert.DoesNotContain("Old draft.txt", await Names(await service.GetKnownFolder(KnownFolderKey.Root)));
+            Assert.Equal(new[] { "Shared plan.txt" }, await Names(await service.GetKnownFolder(KnownFolderKey.Share)));
+
+            // A trashed entry does not load.
+            await Assert.ThrowsAsync<CloudFileNotFoundException>(() => service.GetFileById(draft.Id, null).Load());
+        }
+
+        [Fact]
+        public async Task MissingEntries()
+        {
+            var service = await SignIn();
+            await Assert.ThrowsAsync<CloudFileNotFoundException>(() => service.GetFileById("no-such-id", "x").Load());
+
+            var gone = await NewFolder(service);
+            await gone.Delete();
+            Assert.Empty(await gone.Find("anything"));
+        }
+    }
+}
