@@ -258,6 +258,23 @@ namespace CloudStorageService
         }
 
         /// <summary>
+        /// The entry that a move or copy gives is renamed when its name is not the wanted one.
+        /// </summary>
+        internal static Task<ICloudEntry> RenameAfter(this Task<ICloudEntry> moveOrCopy, string name)
+        {
+            return Task<ICloudEntry>.Factory.StartNewTCS(tcs =>
+            {
+                moveOrCopy.ContinueWithTCS(tcs, entry =>
+                {
+                    if (entry.Name == name)
+                        tcs.SetResult(entry);
+                    else
+                        entry.Rename(name).CompleteWithTCS(tcs);
+                });
+            });
+        }
+
+        /// <summary>
         ///     Search child entry with given name.
         /// </summary>
         /// <returns>Matched child entries.</returns>

@@ -38,9 +38,16 @@ namespace CloudStorageService.Stubs
         {
             _signIn = signIn;
             _rootId = Add("My Drive", FolderType, null).Id;
-            // Something for the Trash and Share views, which the client has no call to fill.
-            Add("Old draft.txt", "text/plain", _rootId).Trashed = true;
-            var shared = Add("Shared plan.txt", "text/plain", null);
+        }
+
+        /// <summary>
+        /// Fills the Trash and Share views, which the client has no call to fill: a trashed file in
+        /// the root, and a file that another user shared.
+        /// </summary>
+        public void AddTrashedAndShared(string trashedTitle, string sharedTitle)
+        {
+            Add(trashedTitle, "text/plain", _rootId).Trashed = true;
+            var shared = Add(sharedTitle, "text/plain", null);
             shared.Owner = "friend@example.com";
             shared.SharedWithMe = shared.Created;
         }

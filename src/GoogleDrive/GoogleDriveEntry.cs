@@ -252,29 +252,12 @@ namespace CloudStorageService.GoogleDrive
 
         public Task<ICloudEntry> Move(ICloudFolder folder, string name)
         {
-            return RenameAfter(Move(folder), name);
+            return Move(folder).RenameAfter(name);
         }
 
         public Task<ICloudEntry> Copy(ICloudFolder folder, string name)
         {
-            return RenameAfter(Copy(folder), name);
-        }
-
-        /// <summary>
-        /// The entry that moveOrCopy gives is renamed when its name is not the wanted one.
-        /// </summary>
-        private static Task<ICloudEntry> RenameAfter(Task<ICloudEntry> moveOrCopy, string name)
-        {
-            return Task<ICloudEntry>.Factory.StartNewTCS<ICloudEntry>(tcs =>
-            {
-                moveOrCopy.ContinueWithTCS(tcs, entry =>
-                {
-                    if (entry.Name == name)
-                        tcs.SetResult(entry);
-                    else
-                        entry.Rename(name).CompleteWithTCS(tcs);
-                });
-            });
+            return Copy(folder).RenameAfter(name);
         }
 
         public Task Delete(CancellationToken cancellationToken = new CancellationToken())

@@ -156,10 +156,12 @@ namespace CloudStorageService.Tests
         public async Task ShareAndTrashViews()
         {
             var service = await SignIn();
-            // GoogleDriveStub starts with one trashed file in the root and one file another user shared.
-            var draft = Assert.Single(await service.GetTrashedItems(), e => e.Name == "Old draft.txt");
-            Assert.DoesNotContain("Old draft.txt", await Names(await service.GetKnownFolder(KnownFolderKey.Root)));
-            Assert.Equal(new[] { "Shared plan.txt" }, await Names(await service.GetKnownFolder(KnownFolderKey.Share)));
+            string trashed = "Old draft " + Guid.NewGuid() + ".txt", shared = "Shared plan " + Guid.NewGuid() + ".txt";
+            _server.GoogleDrive.AddTrashedAndShared(trashed, shared);
+            var draft = Assert.Single(await service.GetTrashedItems(), e => e.Name == trashed);
+            Assert.DoesNotContain(trashed, await Names(await service.GetKnownFolder(KnownFolderKey.Root)));
+            Assert.Contains(shared, await Names(await service.GetKnownFolder(KnownFolderKey.Share)));
+            Assert.DoesNotContain(trashed, await Names(await service.GetKnownFolder(KnownFolderKey.Share)));
 
             // A trashed entry does not load.
             await Assert.ThrowsAsync<CloudFileNotFoundException>(() => service.GetFileById(draft.Id, null).Load());
