@@ -173,25 +173,7 @@ namespace CloudStorageService.Dropbox
 
         public Task<ICloudEntry> Move(ICloudFolder folder)
         {
-            if (_path.Length == 0)
-                throw new NotSupportedException("Can not move root folder");
-
-            // The folder argument must be a DropboxFolder or the cast throws. Moving "/a/x" into
-            // "/b" gives "/b/x".
-            string newPath = ((DropboxFolder)folder)._path + '/' + _path.Substring(_path.LastIndexOf('/') + 1);
-            if (String.Equals(_path, newPath, StringComparison.OrdinalIgnoreCase))
-            {
-                return Task<ICloudEntry>.Factory.CompletedTask(this);
-            }
-            return Task<ICloudEntry>.Factory.StartNewTCS((tcs) =>
-            {
-                DropboxAPI.Move(_path, newPath, _oauth)
-                    .ContinueWithTCS(tcs, (file) =>
-                {
-                    _loaded = false;
-                    tcs.SetResult(CreateDropBoxEntry(file, _oauth));
-                });
-            });
+            return Move(folder, _path.Substring(_path.LastIndexOf('/') + 1));
         }
 
         public Task<ICloudEntry> Move(ICloudFolder folder, string name)
@@ -199,7 +181,8 @@ namespace CloudStorageService.Dropbox
             if (_path.Length == 0)
                 throw new NotSupportedException("Can not move root folder");
 
-            // One request straight to the new path: moving "/a/x" into "/b" as "y" gives "/b/y".
+            // The folder argument must be a DropboxFolder or the cast throws. One request goes
+            // straight to the new path: moving "/a/x" into "/b" gives "/b/x", and as "y" "/b/y".
             string newPath = ((DropboxFolder)folder)._path + '/' + name;
             if (String.Equals(_path, newPath, StringComparison.OrdinalIgnoreCase))
             {

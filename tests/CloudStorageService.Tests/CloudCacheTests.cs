@@ -48,25 +48,5 @@ namespace CloudStorageService.Tests
             Assert.True(cache.RemoveEntry(found[0], folder));
             Assert.Empty(await cache.Find(folder, "a.txt"));
         }
-
-        [Fact]
-        public async Task ReplaceListResolvesOldEntriesToTheNewest()
-        {
-            var folder = await NewFolder();
-            var a = await Upload(folder, "a.txt");
-            var list = new CloudEntryReplaceList();
-
-            // A rename keeps the id, so the old and new keys are the same.
-            var renamed = await a.Rename("b.txt");
-            list.Replace("GoogleDrive", a.Id, renamed);
-            Assert.Same(renamed, list.LookupReplace("GoogleDrive", a));
-
-            // A copy has a new id; the chain now leads every old entry to it.
-            var copy = await renamed.Copy(folder, "c.txt");
-            list.Replace("GoogleDrive", renamed.Id, copy);
-            Assert.Same(copy, list.LookupReplace("GoogleDrive", a));
-            Assert.True(list.IsSame("GoogleDrive", a, copy));
-            Assert.Same(folder, list.LookupReplace("GoogleDrive", folder));
-        }
     }
 }

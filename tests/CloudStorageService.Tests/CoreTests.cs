@@ -134,6 +134,37 @@ namespace CloudStorageService.Tests
             public new string Id { get { return _id; } }
         }
 
+        class CachedFile : FakeCloudEntry, ICloudFile, ICloudFileLocalCache
+        {
+            readonly string _path;
+            public CachedFile(string path) : base("cached.txt", null) { _path = path; }
+            public long FileSize { get { return new FileInfo(_path).Length; } }
+            public Task<string> GetLocalCachePath(CancellationToken cancellationToken) { return Task.FromResult(_path); }
+        }
+
+        [Fact]
+        public async Task Download_FromTheLocalCacheWholeAndRange()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "0123456789");
+            try
+            {
+                var file = new CachedFile(path);
+                var whole = new MemoryStream();
+                long reported = 0;
+                await file.Download(whole, CancellationToken.None, n => reported = n, 0, -1, true);
+                Assert.Equal("0123456789", Encoding.UTF8.GetString(whole.ToArray()));
+                Assert.Equal(10, reported);
+                var range = new MemoryStream();
+                await file.Download(range, CancellationToken.None, null, 3, 4, true);
+                Assert.Equal("3456", Encoding.UTF8.GetString(range.ToArray()));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
         [Fact]
         public void ExceptionHandleHelper_DiskFullOrClosed()
         {
