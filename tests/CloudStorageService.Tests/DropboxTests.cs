@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CloudStorageService.Stubs;
 using Xunit;
+using static CloudStorageService.Tests.StoreJobs;
 
 namespace CloudStorageService.Tests
 {
@@ -22,29 +23,6 @@ namespace CloudStorageService.Tests
             var service = CloudServiceFactory.Dropbox(new StubAuthHandler(), "en", "en");
             await service.Login();
             return service;
-        }
-
-        static async Task<ICloudFolder> NewFolder(ICloudService service)
-        {
-            var root = await service.GetKnownFolder(KnownFolderKey.Root);
-            return await root.CreateFolder(Guid.NewGuid().ToString("N"));
-        }
-
-        static Task<ICloudFile> UploadText(ICloudFolder folder, string name, string text)
-        {
-            return folder.Upload(name, new MemoryStream(Encoding.UTF8.GetBytes(text)), CancellationToken.None, null, null);
-        }
-
-        static async Task<string> Read(ICloudFile file, long offset = 0, long size = -1, bool cloudSync = false)
-        {
-            var stream = new MemoryStream();
-            await file.Download(stream, CancellationToken.None, null, offset, size, cloudSync);
-            return Encoding.UTF8.GetString(stream.ToArray());
-        }
-
-        static string[] Names(ICloudEntry[] entries)
-        {
-            return entries.Select(e => e.Name).OrderBy(n => n).ToArray();
         }
 
         [Fact]
@@ -79,7 +57,7 @@ namespace CloudStorageService.Tests
             var service = await SignIn();
             Assert.Equal("Stub User", (await service.GetAccountInfo()).userName);
             var before = await service.GetQuota();
-            await UploadText(await NewFolder(service), "q.txt", "0123456789");
+            await Upload(await NewFolder(service), "q.txt", "0123456789");
             var quota = await service.GetQuota();
             Assert.True(quota.total > 0);
             Assert.Equal(before.available - 10, quota.available);
@@ -96,8 +74,8 @@ namespace CloudStorageService.Tests
             var root = await service.GetKnownFolder(KnownFolderKey.Root);
             Assert.Equal("Dropbox", root.Name);
             var folder = await NewFolder(service);
-            var file = await UploadText(folder, "a.txt", "hello");
-            Assert.Contains(folder.Name, Names(await root.List()));
+            var file = await Upload(folder, "a.txt", "hello");
+            Assert.Contains(folder.Name, await Names(root));
 
             var listed = Assert.Single(await folder.List());
             Assert.Equal("a.txt", listed.Name);
@@ -108,7 +86,7 @@ namespace CloudStorageService.Tests
             await byId.Load();
             Assert.True(byId.Loaded);
             Assert.Equal(5, byId.FileSize);
-            Assert.Equal(new[] { "a.txt" }, Names(await service.GetFolderById(folder.Id, folder.Name).List()));
+            Assert.Equal(new[] { "a.txt" }, await Names(service.GetFolderById(folder.Id, folder.Name)));
         }
 
         [Fact]
@@ -121,29 +99,29 @@ namespace CloudStorageService.Tests
             var empty = await folder.CreateFile("empty.txt", CancellationToken.None);
             Assert.Equal("empty.txt", empty.Name);
             Assert.Equal(0, empty.FileSize);
-            Assert.Equal(new[] { "empty.txt", "sub" }, Names(await folder.List()));
+            Assert.Equal(new[] { "empty.txt", "sub" }, await Names(folder));
         }
 
         [Fact]
         public async Task UploadToFolderByNameAndToExistingFile()
         {
             var folder = await NewFolder(await SignIn());
-            var file = await UploadText(folder, "u.txt", "first");
+            var file = await Upload(folder, "u.txt", "first");
             Assert.Equal(5, file.FileSize);
             var again = await file.Upload(new MemoryStream(Encoding.UTF8.GetBytes("second!")), CancellationToken.None, null, null);
             Assert.Equal(7, again.FileSize);
-            Assert.Equal("second!", await Read(again));
+            Assert.Equal("second!", await Download(again));
             Assert.Single(await folder.List());
         }
 
         [Fact]
         public async Task DownloadWholeRangeAndWithCloudSync()
         {
-            var file = await UploadText(await NewFolder(await SignIn()), "d.txt", "0123456789");
-            Assert.Equal("0123456789", await Read(file));
-            Assert.Equal("345", await Read(file, 3, 3));
+            var file = await Upload(await NewFolder(await SignIn()), "d.txt", "0123456789");
+            Assert.Equal("0123456789", await Download(file));
+            Assert.Equal("345", await Download(file, 3, 3));
             // Dropbox keeps no local cache, so cloudSync reads from the server.
-            Assert.Equal("0123456789", await Read(file, cloudSync: true));
+            Assert.Equal("0123456789", await Download(file, cloudSync: true));
         }
 
         [Fact]
@@ -151,7 +129,7 @@ namespace CloudStorageService.Tests
         {
             var folder = await NewFolder(await SignIn());
             var sub = await folder.CreateFolder("sub");
-            var file = await UploadText(folder, "a.txt", "abc");
+            var file = await Upload(folder, "a.txt", "abc");
 
             var renamed = await file.Rename("b.txt");
             Assert.Equal("b.txt", renamed.Name);
@@ -162,19 +140,19 @@ namespace CloudStorageService.Tests
             Assert.Equal("b.txt", copied.Name);
             var copiedAs = await moved.Copy(folder, "c.txt");
             var movedAs = await copiedAs.Move(sub, "d.txt");
-            Assert.Equal(new[] { "b.txt", "sub" }, Names(await folder.List()));
-            Assert.Equal(new[] { "b.txt", "d.txt" }, Names(await sub.List()));
-            Assert.Equal("abc", await Read((ICloudFile)movedAs));
+            Assert.Equal(new[] { "b.txt", "sub" }, await Names(folder));
+            Assert.Equal(new[] { "b.txt", "d.txt" }, await Names(sub));
+            Assert.Equal("abc", await Download((ICloudFile)movedAs));
 
             await moved.Delete();
             await Assert.ThrowsAsync<CloudFileNotFoundException>(() => moved.Load());
-            Assert.Equal(new[] { "d.txt" }, Names(await sub.List()));
+            Assert.Equal(new[] { "d.txt" }, await Names(sub));
         }
 
         [Fact]
         public async Task ShareLink()
         {
-            var file = await UploadText(await NewFolder(await SignIn()), "s.txt", "x");
+            var file = await Upload(await NewFolder(await SignIn()), "s.txt", "x");
             var link = await file.GetSharedLink();
             Assert.Equal("www.dropbox.com", link.Host);
             Assert.EndsWith("/s.txt", link.AbsolutePath);
@@ -186,7 +164,7 @@ namespace CloudStorageService.Tests
             var service = await SignIn();
             var folder = await NewFolder(service);
             var sub = await folder.CreateFolder("Sub");
-            var file = await UploadText(sub, "f.txt", "x");
+            var file = await Upload(sub, "f.txt", "x");
 
             Assert.Equal(sub.Id, Assert.Single(await folder.Find("SUB")).Id);
             var byPath = await service.GetEntryByPath("/" + folder.Name + "/Sub/f.txt");
@@ -208,7 +186,7 @@ namespace CloudStorageService.Tests
             await Assert.ThrowsAsync<NotSupportedException>(() => service.EmptyTrash());
             await Assert.ThrowsAsync<NotSupportedException>(() => service.GetTrashedItems());
 
-            var file = await UploadText(await NewFolder(service), "t.txt", "x");
+            var file = await Upload(await NewFolder(service), "t.txt", "x");
             Assert.True(file.GetCapability(EntryCapability.Delete));
             Assert.False(file.GetCapability(EntryCapability.MoveToRecycleBin | EntryCapability.Restore));
             await Assert.ThrowsAsync<NotSupportedException>(() => file.MoveToRecycleBin(IntPtr.Zero));
@@ -220,7 +198,7 @@ namespace CloudStorageService.Tests
         public async Task LoadAnsweredNotModifiedKeepsTheEntry()
         {
             var folder = await NewFolder(await SignIn());
-            await UploadText(folder, "n.txt", "x");
+            await Upload(folder, "n.txt", "x");
             await folder.Load();
             var modified = folder.ModifiedDate;
             int notModified = _server.Dropbox.NotModified;
@@ -231,7 +209,7 @@ namespace CloudStorageService.Tests
             Assert.Equal(modified, folder.ModifiedDate);
 
             // Once the contents change, the hash no longer matches and the reply is full.
-            await UploadText(folder, "m.txt", "x");
+            await Upload(folder, "m.txt", "x");
             await folder.Load();
             Assert.Equal(notModified + 1, _server.Dropbox.NotModified);
         }
@@ -241,8 +219,8 @@ namespace CloudStorageService.Tests
         {
             var folder = await NewFolder(await SignIn());
             var sub = await folder.CreateFolder("sub");
-            var file = await UploadText(folder, "a.txt", "x");
-            await UploadText(folder, "b.txt", "x");
+            var file = await Upload(folder, "a.txt", "x");
+            await Upload(folder, "b.txt", "x");
 
             await Assert.ThrowsAsync<CloudDuplicateFileNameException>(() => folder.CreateFolder("sub"));
             await Assert.ThrowsAsync<CloudDuplicateFileNameException>(() => file.Rename("b.txt"));
@@ -258,7 +236,7 @@ namespace CloudStorageService.Tests
         [InlineData("ends with space ")]
         public async Task RenameToAnEmptyOrSpaceEndedNameIsRefusedBeforeAnyRequest(string name)
         {
-            var file = await UploadText(await NewFolder(await SignIn()), "r.txt", "x");
+            var file = await Upload(await NewFolder(await SignIn()), "r.txt", "x");
             int requests = _server.Dropbox.Requests;
             await Assert.ThrowsAsync<CloudInvaildFileNameException>(() => file.Rename(name));
             Assert.Equal(requests, _server.Dropbox.Requests);

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CloudStorageService.Stubs;
 using Xunit;
+using static CloudStorageService.Tests.StoreJobs;
 
 namespace CloudStorageService.Tests
 {
@@ -22,29 +23,6 @@ namespace CloudStorageService.Tests
             var service = CloudServiceFactory.GoogleDrive(new StubAuthHandler());
             await service.Login();
             return service;
-        }
-
-        static async Task<ICloudFolder> NewFolder(ICloudService service)
-        {
-            var root = await service.GetKnownFolder(KnownFolderKey.Root);
-            return await root.CreateFolder("t-" + Guid.NewGuid().ToString("N"));
-        }
-
-        static Task<ICloudFile> Upload(ICloudFolder folder, string name, string text)
-        {
-            return folder.Upload(name, new MemoryStream(Encoding.UTF8.GetBytes(text)), CancellationToken.None, null, null);
-        }
-
-        static async Task<string> Download(ICloudFile file, long offset = 0, long size = -1)
-        {
-            var output = new MemoryStream();
-            await file.Download(output, CancellationToken.None, null, offset, size, false);
-            return Encoding.UTF8.GetString(output.ToArray());
-        }
-
-        static async Task<string[]> Names(ICloudFolder folder)
-        {
-            return (await folder.List()).Select(e => e.Name).OrderBy(n => n).ToArray();
         }
 
         [Fact]
