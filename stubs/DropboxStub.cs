@@ -101,23 +101,7 @@ namespace CloudStorageService.Stubs
             var node = Find(r, path);
             if (node == null)
                 return;
-            string range = r.Header("Range");
-            if (range == null || !range.StartsWith("bytes="))
-            {
-                r.Reply(200, "application/octet-stream", node.Data);
-                return;
-            }
-            // "bytes=from-to" or "bytes=from-".
-            string[] parts = range.Substring(6).Split('-');
-            long length = node.Data.Length, from = long.Parse(parts[0]);
-            long to = parts[1].Length == 0 ? length - 1 : Math.Min(long.Parse(parts[1]), length - 1);
-            if (from >= length)
-            {
-                r.Reply(416, null, null, new Dictionary<string, string> { ["Content-Range"] = "bytes */" + length });
-                return;
-            }
-            r.Reply(206, "application/octet-stream", node.Data.Skip((int)from).Take((int)(to - from + 1)).ToArray(),
-                new Dictionary<string, string> { ["Content-Range"] = string.Format("bytes {0}-{1}/{2}", from, to, length) });
+            r.Content("application/octet-stream", node.Data);
         }
 
         private void Put(StubRequest r, string path)

@@ -123,7 +123,7 @@ namespace CloudStorageService.Stubs
                     break;
                 case "GET":
                     if (r.Query.ContainsKey("alt"))
-                        Download(r, node);
+                        r.Content(node.MimeType, node.Content);
                     else
                         Reply(r, node);
                     break;
@@ -229,27 +229,6 @@ namespace CloudStorageService.Stubs
             }
             Reply(r, Add(body.GetProperty("title").GetString(),
                 body.TryGetProperty("mimeType", out mimeType) ? mimeType.GetString() : "application/octet-stream", parent.Id));
-        }
-
-        private void Download(StubRequest r, Node node)
-        {
-            string range = r.Header("Range");
-            if (range == null)
-            {
-                r.Reply(200, node.MimeType, node.Content);
-                return;
-            }
-            var m = Regex.Match(range, @"bytes=(\d+)-(\d*)");
-            long length = node.Content.Length;
-            long from = long.Parse(m.Groups[1].Value);
-            long to = m.Groups[2].Length > 0 ? Math.Min(long.Parse(m.Groups[2].Value), length - 1) : length - 1;
-            if (from >= length)
-            {
-                r.Reply(416, null, null, new Dictionary<string, string> { { "Content-Range", "bytes */" + length } });
-                return;
-            }
-            r.Reply(206, node.MimeType, node.Content.Skip((int)from).Take((int)(to - from + 1)).ToArray(),
-                new Dictionary<string, string> { { "Content-Range", "bytes " + from + "-" + to + "/" + length } });
         }
 
         private Node Add(string title, string mimeType, string parentId)

@@ -122,7 +122,7 @@ namespace CloudStorageService.Stubs
                         r.Json(200, Describe(node));
                     }
                     else
-                        Download(r, node.Content);
+                        r.Content("application/octet-stream", node.Content);
                     break;
                 case "GET shared_read_link":
                     if (!_sharedIds.Contains(node.Id))
@@ -260,29 +260,6 @@ namespace CloudStorageService.Stubs
                 return true;
             Error(r, 400, "resource_already_exists", "An item named '" + name + "' already exists there.");
             return false;
-        }
-
-        /// <summary>
-        /// "Range: bytes=from-to" (or "from-") gets 206 with that part; no header gets it all.
-        /// </summary>
-        private static void Download(StubRequest r, byte[] content)
-        {
-            var range = Regex.Match(r.Header("Range") ?? "", "^bytes=(\\d+)-(\\d*)$");
-            if (!range.Success)
-            {
-                r.Reply(200, "application/octet-stream", content);
-                return;
-            }
-            long from = long.Parse(range.Groups[1].Value);
-            long to = range.Groups[2].Value.Length == 0 ? content.Length - 1 : Math.Min(long.Parse(range.Groups[2].Value), content.Length - 1);
-            if (from > to)
-            {
-                r.Reply(416, null, null, new Dictionary<string, string> { { "Content-Range", "bytes */" + content.Length } });
-                return;
-            }
-            var part = new byte[to - from + 1];
-            Array.Copy(content, from, part, 0, part.Length);
-            r.Reply(206, "application/octet-stream", part, new Dictionary<string, string> { { "Content-Range", "bytes " + from + "-" + to + "/" + content.Length } });
         }
 
         private static void Error(StubRequest r, int status, string code, string message)

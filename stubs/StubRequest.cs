@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CloudStorageService.Stubs
 {
@@ -88,6 +89,30 @@ namespace CloudStorageService.Stubs
             response.ContentLength64 = body.Length;
             response.OutputStream.Write(body, 0, body.Length);
             response.Close();
+        }
+
+        /// <summary>
+        /// Replies with content: "Range: bytes=from-to" (or "from-") gets 206 with that part, a
+        /// range past the end 416, and no header all of it.
+        /// </summary>
+        public void Content(string contentType, byte[] content)
+        {
+            var range = Regex.Match(Header("Range") ?? "", "^bytes=(\\d+)-(\\d*)$");
+            if (!range.Success)
+            {
+                Reply(200, contentType, content);
+                return;
+            }
+            long from = long.Parse(range.Groups[1].Value);
+            long to = range.Groups[2].Value.Length == 0 ? content.Length - 1 : Math.Min(long.Parse(range.Groups[2].Value), content.Length - 1);
+            if (from > to)
+            {
+                Reply(416, null, null, new Dictionary<string, string> { { "Content-Range", "bytes */" + content.Length } });
+                return;
+            }
+            var part = new byte[to - from + 1];
+            Array.Copy(content, from, part, 0, part.Length);
+            Reply(206, contentType, part, new Dictionary<string, string> { { "Content-Range", "bytes " + from + "-" + to + "/" + content.Length } });
         }
 
         public void Json(int status, string json)
