@@ -117,7 +117,7 @@ namespace CloudStorageService.GoogleDrive
 		/// </summary>
 		public static Task<File> Create(String name, String parentFolderId, String contentType, OAuth2Service oauth)
 		{
-			var json = new StringBuilder(@"{""title"":""").Append(name).Append('"');
+			var json = new StringBuilder(@"{""title"":""").Append(name.Replace(@"\", @"\\").Replace("\"", "\\\"")).Append('"');
 			if (parentFolderId != null)
 				json.Append(@",""parents"":[{""id"":""").Append(parentFolderId).Append(@"""}]");
 			if (contentType != null)
@@ -538,7 +538,7 @@ namespace CloudStorageService.GoogleDrive
 		/// </summary>
 		public static Task<File> Rename(String fileId, String newTitle, OAuth2Service oauth)
 		{
-			var json = new StringBuilder(@"{""title"":""").Append(newTitle).Append('"').Append('}');
+			var json = new StringBuilder(@"{""title"":""").Append(newTitle.Replace(@"\", @"\\").Replace("\"", "\\\"")).Append('"').Append('}');
 
 			return Task<File>.Factory.StartNewTCS(tcs =>
 			{

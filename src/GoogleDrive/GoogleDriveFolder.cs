@@ -73,7 +73,7 @@ namespace CloudStorageService.GoogleDrive
                 // relies on the mapping's fallback.
                 GoogleDriveAPI.Create(name, _id, CloudMimeTypeMapping.GetMimeType(name), _oauth).ContinueWithTCS(tcs, (file) =>
                     {
-                        tcs.SetResult(new GoogleDriveFile(file, _id, _oauth));
+                        tcs.SetResult(new GoogleDriveFile(file, this, _id, _oauth));
                     });
             });
         }
@@ -84,8 +84,7 @@ namespace CloudStorageService.GoogleDrive
             {
                 GoogleDriveAPI.Create(name, _id, "application/vnd.google-apps.folder", _oauth).ContinueWithTCS(tcs, (file) =>
                 {
-                    // The new folder is given this folder as its parent object, unlike CreateFile,
-                    // which passes only the id.
+                    // The new folder is given this folder as its parent object, as CreateFile does.
                     tcs.SetResult(new GoogleDriveFolder(file, this, _id, _oauth));
                 });
             });

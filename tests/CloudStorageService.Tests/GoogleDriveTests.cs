@@ -88,6 +88,10 @@ namespace CloudStorageService.Tests
             Assert.Equal(new[] { "h.txt" }, await Names(b));
             await Assert.ThrowsAsync<CloudFileNotFoundException>(() => moved.Delete());
 
+            // Names holding " and \ reach the server as valid JSON.
+            await (await a.CreateFolder("Q4 \"final\" \\ v2")).Rename("Q5 \\ \"draft\"");
+            Assert.Equal(new[] { "b", "Q5 \\ \"draft\"" }, await Names(a));
+
             Assert.False(copy.GetCapability(EntryCapability.MoveToRecycleBin | EntryCapability.Restore));
             await Assert.ThrowsAsync<NotSupportedException>(() => copy.MoveToRecycleBin(IntPtr.Zero));
         }
@@ -113,11 +117,16 @@ namespace CloudStorageService.Tests
             var top = await NewFolder(service);
             var sub = await top.CreateFolder("sub");
             await Upload(sub, "O'Neil & co.txt", "x");
+            var path = new[] { "My Drive", top.Name, "sub", "O'Neil & co.txt" };
+
+            // A new file knows its folder without a Load.
+            var fresh = await sub.CreateFile("fresh.txt", CancellationToken.None);
+            Assert.Equal(new[] { "My Drive", top.Name, "sub", "fresh.txt" }, await fresh.GetFullPath());
 
             Assert.Single(await top.Find("sub"));
             Assert.Empty(await top.Find("nothing"));
             var entry = await service.GetEntryByPath("/" + top.Name + "/sub/O'Neil & co.txt");
-            Assert.Equal(new[] { "My Drive", top.Name, "sub", "O'Neil & co.txt" }, await entry.GetFullPath());
+            Assert.Equal(path, await entry.GetFullPath());
 
             // An entry built from an id learns its parents by loading.
             var byId = service.GetFileById(entry.Id, entry.Name);
