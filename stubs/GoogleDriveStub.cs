@@ -1,7 +1,8 @@
 // Stands in for Google Drive at www.googleapis.com as src/GoogleDrive calls it: the v2 files API
 // (get, list with the q filters GoogleDriveAPI writes, create, media upload and download, rename,
-// parents, copy, permissions), about and the OAuth2 userinfo endpoint, plus the
-// docs.google.com/open share link. An in-memory tree of nodes keyed by id; "root" names the root.
+// parents, copy, permissions, export of a hosted document), about and the OAuth2 userinfo
+// endpoint, plus the docs.google.com/open share link. An in-memory tree of nodes keyed by id;
+// "root" names the root.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +15,7 @@ namespace CloudStorageService.Stubs
     {
         private const string FilesUrl = "https://www.googleapis.com/drive/v2/files";
         private const string FolderType = "application/vnd.google-apps.folder";
+        private const string DocumentType = "application/vnd.google-apps.document";
         private const string Me = "user@example.com";
         private const long QuotaTotal = 15L * 1024 * 1024 * 1024;
 
@@ -50,6 +52,15 @@ namespace CloudStorageService.Stubs
             var shared = Add(sharedTitle, "text/plain", null);
             shared.Owner = "friend@example.com";
             shared.SharedWithMe = shared.Created;
+        }
+
+        /// <summary>
+        /// Adds a document made in Drive's own editor to the folder: it has no downloadUrl, and its
+        /// export links for Word and PDF both give the stored bytes.
+        /// </summary>
+        public void AddHostedDocument(string title, byte[] content, string parentId)
+        {
+            Add(title, DocumentType, Get(parentId).Id).Content = content;
         }
 
         public void Handle(StubRequest r)
@@ -126,6 +137,9 @@ namespace CloudStorageService.Stubs
                         r.Content(node.MimeType, node.Content);
                     else
                         Reply(r, node);
+                    break;
+                case "export GET":
+                    r.Content(r.Query["mimeType"], node.Content);
                     break;
                 case "PUT":
                     JsonElement title;
@@ -269,16 +283,20 @@ namespace CloudStorageService.Stubs
 
         private string Metadata(Node node)
         {
-            bool folder = node.MimeType == FolderType;
-            return Serialize(new Dictionary<string, object>
+            bool folder = node.MimeType == FolderType, hosted = node.MimeType == DocumentType;
+            var metadata = new Dictionary<string, object>
             {
                 { "kind", "drive#file" }, { "id", node.Id }, { "title", node.Title }, { "mimeType", node.MimeType },
                 { "labels", new { trashed = node.Trashed } },
                 { "createdDate", node.Created }, { "modifiedDate", node.Modified }, { "sharedWithMeDate", node.SharedWithMe },
                 { "parents", node.Parents.Select(p => new { kind = "drive#parentReference", id = p, isRoot = p == _rootId }) },
-                { "downloadUrl", folder ? null : FilesUrl + "/" + node.Id + "?alt=media" },
+                { "downloadUrl", folder || hosted ? null : FilesUrl + "/" + node.Id + "?alt=media" },
                 { "fileSize", folder ? 0 : node.Content.Length },
-            });
+            };
+            if (hosted)
+                metadata.Add("exportLinks", new[] { "application/msword", "application/pdf" }
+                    .ToDictionary(type => type, type => FilesUrl + "/" + node.Id + "/export?mimeType=" + Uri.EscapeDataString(type)));
+            return Serialize(metadata);
         }
 
         private void Reply(StubRequest r, Node node)

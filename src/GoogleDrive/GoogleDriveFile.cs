@@ -60,9 +60,10 @@ namespace CloudStorageService.GoogleDrive
         }
 
         /// <summary>
-        /// Refreshes the size and the download URL on top of the base fields. _mimeType and the
-        /// export config keep the values set at construction; an entry built from an id takes
-        /// them from its first load.
+        /// Refreshes the size and the download URL on top of the base fields, and adds the export
+        /// extension to the name again, as the constructor does. _mimeType and the export config
+        /// keep the values set at construction; an entry built from an id takes them from its
+        /// first load.
         /// </summary>
         protected override void OnLoad(File file)
         {
@@ -74,6 +75,7 @@ namespace CloudStorageService.GoogleDrive
                 _mimeType = file.mimeType;
                 _googleDocExportLinksConfig = new GoogleDriveDocExportLinksConfig(file.exportLinks);
             }
+            AdjustExtForGoogleDocs();
         }
 
         /// <summary>

@@ -155,6 +155,20 @@ namespace CloudStorageService.Tests
         }
 
         [Fact]
+        public async Task HostedDocumentKeepsItsExportExtension()
+        {
+            var service = await SignIn();
+            var folder = await NewFolder(service);
+            _server.GoogleDrive.AddHostedDocument("Plan Q3", Encoding.UTF8.GetBytes("exported"), folder.Id);
+            var document = (ICloudFile)Assert.Single(await folder.List());
+            Assert.Equal("Plan Q3.doc", document.Name);
+            Assert.Equal("exported", await Download(document));
+
+            await document.Load();
+            Assert.Equal("Plan Q3.doc", document.Name);
+        }
+
+        [Fact]
         public async Task MissingEntries()
         {
             var service = await SignIn();
