@@ -70,7 +70,7 @@ namespace CloudStorageService
             var folder = entry as ICloudFolder;
             if (folder != null && _folderMap.TryGetValue(id, out entries))
             {
-                foreach (var entryId in entries)
+                foreach (var entryId in new List<string>(entries))
                 {
                     RemoveEntry(_entryMap[entryId], folder);
                 }

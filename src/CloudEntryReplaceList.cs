@@ -36,15 +36,17 @@ namespace CloudStorageService
       string key = MakeKey(serviceName, id);
       ReplaceContext context;
 
+      var cmpTarget = MakeKey(serviceName, newOne.Id);
+
       // This id is already in a chain, so update the shared context, which redirects every id in
-      // that chain.
+      // that chain; the new id joins it, so a later replacement of it reaches the whole chain.
       if (map.TryGetValue(key, out context))
       {
         context.newEntry = newOne;
+        if (!map.ContainsKey(cmpTarget))
+          map.Add(cmpTarget, context);
         return;
       }
-
-      var cmpTarget = MakeKey(serviceName, newOne.Id);
 
       // The new entry is already known under its own id, so this old id joins that existing chain.
       if (map.TryGetValue(cmpTarget, out context))

@@ -27,6 +27,8 @@ namespace CloudStorageService
         }
         public static Task<Uri> TrackingShare(this ICloudEntry cloudEntry, ICloudService zipShareService, string authId, Uri uri, string appName, string typeName)
         {
+            if (!(zipShareService is ICloudTrackingShareService))
+                throw new NotSupportedException();
             return (zipShareService as ICloudTrackingShareService).TrackingShared(
                 uri,
                 authId,

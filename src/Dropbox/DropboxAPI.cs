@@ -689,7 +689,7 @@ namespace CloudStorageService.Dropbox
         /// </summary>
         public static Task<File> CommitChunkedUpload(string filePath, ChunkedUploadInfo uploadInfo, OAuthService oauth)
         {
-            var req = oauth.CreateHttp("https://api-content.dropbox.com/1/commit_chunked_upload/dropbox" + filePath);
+            var req = oauth.CreateHttp("https://api-content.dropbox.com/1/commit_chunked_upload/dropbox" + Uri.EscapeDataString(filePath));
             req.Method = "POST";
             return Task<File>.Factory.StartNewTCS(tcs =>
             {

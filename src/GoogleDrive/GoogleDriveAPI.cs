@@ -444,6 +444,7 @@ namespace CloudStorageService.GoogleDrive
 				oauth.CreateHttp(UploadURL + fileId + "?uploadType=media").ContinueWithTCS(tcs, req =>
 				{
 					req.Method = "PUT";
+					req.ContentType = contentType;
 
 					req.SetBody(stream).ContinueWithTCS(tcs, () =>
 					{

@@ -45,8 +45,9 @@ namespace CloudStorageService.GoogleDrive
         }
 
         public GoogleDriveFile(File file, string parentId, OAuth2Service oauth, KnownFolderKey key)
-            : base(file, parentId, oauth, key)
+            : this(file, parentId, oauth)
         {
+            _parentFolderkey = key;
         }
 
         public GoogleDriveFile(string fileId, string parentId, OAuth2Service oauth)

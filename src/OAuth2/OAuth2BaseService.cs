@@ -88,7 +88,7 @@ namespace CloudStorageService.OAuth2
 			  uri,
 			  new Uri(_config.callbackURL),
 			  _config.width, _config.height,
-			  WebAuthenticationMode.EmbedURL | WebAuthenticationMode.Silent
+			  WebAuthenticationMode.EmbedURL
 			).ContinueWithTCS(tcs, authData =>
 			{
 				CompleteLoginURLMode(tcs, new Uri(authData), _config.callbackURL);

@@ -166,7 +166,9 @@ namespace SecureStringOperations
             // the quoted key is 4 bytes and offset is 5.
             int offset = subPositions[0] + quotedPropName.Length + 1;
             List<int> quotePositions = FindQuotePositions(buffer, offset); // If the property is not null, this will find the value quotes
-            if (quotePositions.Count != 2)
+            // A value that is not a string (null, a number) has no quotes of its own: the quotes
+            // found then belong to a later key, so only a colon and blanks may come before them.
+            if (quotePositions.Count != 2 || Encoding.UTF8.GetString(buffer, offset - 1, quotePositions[0] - offset + 1).Trim() != ":")
             {
                 return new WZSecString(new SecureString());
             }

@@ -86,9 +86,9 @@ namespace SecureStringOperations
                         tokens.Add(new WZSecString(secCharArray));
                         currentToken.Clear();
 
-                        // With a one-char delimiter this fires when the delimiter is the last
-                        // char, so "a," gives "a" and then "".
-                        if (i == (subStringLookup.Length - delimiterLength))
+                        // This fires when the delimiter is the last char, so "a," gives "a" and
+                        // then "".
+                        if (i == (subStringLookup.Length - 1))
                         {
                             //This is the case where the input is NOT empty, and the delimiter is at the end.
                             //since we over run at this point, we treat this like an ideal case and add another empty string and break.
@@ -144,7 +144,7 @@ namespace SecureStringOperations
                     combinedLength += token._secString.Length;
                 }
                 // n tokens need n-1 delimiters.
-                combinedLength += (tokens.Length - 1) * delimiter._secString.Length; //add in the delimiter
+                combinedLength += Math.Max(tokens.Length - 1, 0) * delimiter._secString.Length; //add in the delimiter
                 // Reserves one extra char for the terminator written below.
                 combinedPtr = Marshal.AllocHGlobal(sizeof(char) * (combinedLength + 1));
 
@@ -162,12 +162,15 @@ namespace SecureStringOperations
 
 
                     // The position check keeps a delimiter from being written after the last
-                    // token. Only the delimiter's first char is written.
+                    // token.
                     if (position < combinedLength && !delimiter.IsEmpty)
                     {
                         IntPtr delimiterStrPtr = Marshal.SecureStringToBSTR(delimiter._secString);
-                        Marshal.WriteInt16(combinedPtr, position * sizeof(char), Marshal.ReadInt16(delimiterStrPtr, 0));
-                        position++;
+                        for (int i = 0; i < delimiter._secString.Length; i++)
+                        {
+                            Marshal.WriteInt16(combinedPtr, position * sizeof(char), Marshal.ReadInt16(delimiterStrPtr, i * sizeof(char)));
+                            position++;
+                        }
                         Marshal.ZeroFreeBSTR(delimiterStrPtr);
                     }
                 }

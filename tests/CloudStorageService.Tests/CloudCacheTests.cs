@@ -19,6 +19,7 @@ namespace CloudStorageService.Tests
             await service.Login();
             var folder = await NewFolder(service);
             var a = await Upload(folder, "a.txt", "a.txt");
+            var sub = await folder.CreateFolder("sub");
             var cache = new CloudCache();
 
             var found = await cache.Find(folder, "A.TXT", true);
@@ -33,6 +34,12 @@ namespace CloudStorageService.Tests
 
             Assert.True(cache.RemoveEntry(found[0], folder));
             Assert.Empty(await cache.Find(folder, "a.txt"));
+
+            // A cached folder goes with its cached children.
+            var c = await Upload(sub, "c.txt", "c");
+            Assert.Single(await cache.Find(sub, "c.txt", true));
+            Assert.True(cache.RemoveEntry(sub, folder));
+            Assert.False(cache.AddEntry(c, sub));
         }
     }
 }

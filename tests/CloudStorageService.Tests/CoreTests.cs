@@ -27,6 +27,8 @@ namespace CloudStorageService.Tests
             var tokens = Sec(",a,bc").SplitToTokens(Sec(","));
             Assert.Equal(new[] { "", "a", "bc" }, tokens.Select(t => t.ToString()));
             Assert.Equal("ab-c", WZSecString.MergeTokens(new[] { Sec("ab"), Sec("c") }, Sec("-")).ToString());
+            Assert.Equal("ab::c::d", WZSecString.MergeTokens(new[] { Sec("ab"), Sec("c"), Sec("d") }, Sec("::")).ToString());
+            Assert.Equal("", WZSecString.MergeTokens(new WZSecString[0], Sec("::")).ToString());
             var base64 = Sec("hi\u00e9").ToBase64();
             Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes("hi\u00e9")), base64.ToString());
             Assert.Equal("hi\u00e9", base64.FromBase64().ToString());
@@ -56,6 +58,10 @@ namespace CloudStorageService.Tests
             var noRefresh = StreamOperations.ParseStream<OAuth2Data, OAuth2Secret>(new MemoryStream(Encoding.UTF8.GetBytes("{\"access_token\":\"t\",\"token_type\":\"Bearer\"}")));
             Assert.Null(noRefresh.Item2.refreshToken);
             Assert.Equal("Bearer", noRefresh.Item1.tokenType);
+
+            var nullRefresh = StreamOperations.ParseStream<OAuth2Data, OAuth2Secret>(new MemoryStream(Encoding.UTF8.GetBytes("{\"access_token\":\"t\",\"refresh_token\":null,\"token_type\":\"Bearer\"}")));
+            Assert.Null(nullRefresh.Item2.refreshToken);
+            Assert.Equal("Bearer", nullRefresh.Item1.tokenType);
         }
 
         [Fact]
@@ -125,6 +131,9 @@ namespace CloudStorageService.Tests
             Assert.Same(a, list.LookupReplace("other", a));
             list.Replace("s", "c", c);
             Assert.Same(c, list.LookupReplace("s", c));
+            var d = new FakeEntry("d");
+            list.Replace("s", "c", d);
+            Assert.Same(d, list.LookupReplace("s", a));
         }
 
         class FakeEntry : FakeCloudEntry, ICloudEntry
