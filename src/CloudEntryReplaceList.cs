@@ -43,8 +43,7 @@ namespace CloudStorageService
       if (map.TryGetValue(key, out context))
       {
         context.newEntry = newOne;
-        if (!map.ContainsKey(cmpTarget))
-          map.Add(cmpTarget, context);
+        map.TryAdd(cmpTarget, context);
         return;
       }
 

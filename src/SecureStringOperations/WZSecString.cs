@@ -51,7 +51,6 @@ namespace SecureStringOperations
         public WZSecString[] SplitToTokens(WZSecString delimiter)
         {
             List<WZSecString> tokens = new List<WZSecString>();
-            int delimiterLength = delimiter._secString.Length;
 
             var currentToken = new List<char>();
 
