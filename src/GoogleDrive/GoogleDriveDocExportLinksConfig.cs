@@ -78,11 +78,11 @@ namespace CloudStorageService.GoogleDrive
             return _exportLinksConfig.ContainsKey(mimeType);
         }
 
-        public string GetDocumentType(string mineType)
+        public string GetDocumentType(string mimeType)
         {
             string docType = null;
 
-            var exportTypes = GetExportTypes(mineType);
+            var exportTypes = GetExportTypes(mimeType);
             // GetExportTypes returns null for an unconfigured type, so call this only after
             // ValidateMimeType returns true.
             _exportDocumentType.TryGetValue(exportTypes[0], out docType);            
@@ -90,11 +90,11 @@ namespace CloudStorageService.GoogleDrive
             return docType;
         }
 
-        public string GetDownloadUrlForGoogleDoc(string mineType)
+        public string GetDownloadUrlForGoogleDoc(string mimeType)
         {
             Uri url = null;
 
-            var exportTypes = GetExportTypes(mineType);
+            var exportTypes = GetExportTypes(mimeType);
             _exportDownloadUrl.TryGetValue(exportTypes[0], out url);
 
             return url != null ? url.ToString() : null;
@@ -105,11 +105,11 @@ namespace CloudStorageService.GoogleDrive
         /// <summary>
         /// Returns null when the MIME type is not configured.
         /// </summary>
-        private string[] GetExportTypes(string mineType)
+        private string[] GetExportTypes(string mimeType)
         {
             string[] exportTypes = null;
 
-            _exportLinksConfig.TryGetValue(mineType, out exportTypes);
+            _exportLinksConfig.TryGetValue(mimeType, out exportTypes);
 
             return exportTypes;
         }

@@ -35,7 +35,7 @@ namespace CloudStorageService.GoogleDrive
 
         public static GoogleDriveEntry CreateGoogleDriveEntry(File file, GoogleDriveFolder parentFolder, string parentId, OAuth2Service oauth)
         {
-            if (file.mimeType == "application/vnd.google-apps.folder")
+            if (file.mimeType == GoogleDriveAPI.FolderContentType)
             {
                 return new GoogleDriveFolder(file, parentFolder, parentId, oauth);
             }

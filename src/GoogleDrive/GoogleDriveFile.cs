@@ -120,9 +120,7 @@ namespace CloudStorageService.GoogleDrive
         {
             if (_googleDocExportLinksConfig.ValidateMimeType(_mimeType))
             {
-                string ext = null;
-
-                ext = _googleDocExportLinksConfig.GetDocumentType(_mimeType);
+                string ext = _googleDocExportLinksConfig.GetDocumentType(_mimeType);
 
                 // Example: a hosted document titled "Report" becomes "Report.doc", from the first
                 // export type listed for its MIME type.

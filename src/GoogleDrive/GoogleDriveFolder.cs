@@ -45,7 +45,7 @@ namespace CloudStorageService.GoogleDrive
 
         //create folder root
         public GoogleDriveFolder(string folderId, OAuth2Service oauth)
-            : base(folderId, (string)null, oauth)
+            : base(folderId, null, oauth)
         {
 
         }
@@ -82,7 +82,7 @@ namespace CloudStorageService.GoogleDrive
         {
             return TaskFactoryExtension.StartNewTCS<ICloudFolder>(Task<ICloudFolder>.Factory, tcs =>
             {
-                GoogleDriveAPI.Create(name, _id, "application/vnd.google-apps.folder", _oauth).ContinueWithTCS(tcs, (file) =>
+                GoogleDriveAPI.Create(name, _id, GoogleDriveAPI.FolderContentType, _oauth).ContinueWithTCS(tcs, (file) =>
                 {
                     // The new folder is given this folder as its parent object, as CreateFile does.
                     tcs.SetResult(new GoogleDriveFolder(file, this, _id, _oauth));
@@ -97,16 +97,15 @@ namespace CloudStorageService.GoogleDrive
                 //get user email address
                 GoogleDriveAPI.GetUserEmail(_parentId, _oauth).ContinueWithTCS(tcs, (ownerEmail) =>
                 {
-                    string email = ownerEmail;
                     string rootId = _id;
 
                     // A known-folder view with no parent is queried without a folder id, so the
                     // list call searches by folder key instead of by this folder's id.
-                    if (_parentFolderkey != 0 && _parentId == null)
+                    if (_parentFolderkey != KnownFolderKey.Root && _parentId == null)
                         rootId = null;
 
                     //query folder content
-                    GoogleDriveAPI.List(rootId, fileName, email, _oauth, _parentFolderkey).ContinueWith(task =>
+                    GoogleDriveAPI.List(rootId, fileName, ownerEmail, _oauth, _parentFolderkey).ContinueWith(task =>
                        {
                            switch (task.Status)
                            {
@@ -161,7 +160,7 @@ namespace CloudStorageService.GoogleDrive
                 // Known-folder views keep every entry except Share, which keeps only entries whose
                 // parentlessness matches whether the query targeted the root (rootId null) or a
                 // specific folder.
-                if (_parentFolderkey == 0 || (_parentFolderkey == KnownFolderKey.Trash) || ((_parentFolderkey == KnownFolderKey.Share) && ((folderId == null) == (fileList.items[i].parents.Length == 0))))
+                if (_parentFolderkey == KnownFolderKey.Root || (_parentFolderkey == KnownFolderKey.Trash) || ((_parentFolderkey == KnownFolderKey.Share) && ((folderId == null) == (fileList.items[i].parents.Length == 0))))
                 {
                     cloudEntryList.Add(GoogleDriveEntry.CreateGoogleDriveEntry(fileList.items[i], this, _id, _oauth));
                 }

@@ -25,7 +25,7 @@ namespace CloudStorageService.GoogleDrive
         {
             return new OAuth2.OAuth2Config(AuthURL, TokenURL, null, callbackURL, clientId, SecureStringOperations.WZSecString.ToWZSecString(secret),
                 new[] { EmailScope, ProfileScope, 
-                        "https://www.googleapis.com/auth/drive" }
+                        GoogleDriveAPI.AllScope }
                         , 630, 470, false);
         }
         

@@ -2,9 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-using OAuth2Data = System.Collections.Generic.IDictionary<string, string>;
 using WZSecString = SecureStringOperations.WZSecString;
-using WZSecData = System.Collections.Generic.IDictionary<string, SecureStringOperations.WZSecString>;
 
 namespace CloudStorageService.OAuth2
 {
@@ -99,7 +97,7 @@ namespace CloudStorageService.OAuth2
 		{
 			// The redirect URI here must match the one sent at code exchange, since the provider
 			// rejects a mismatch.
-			var uri = GetAuthenticateRequestURL(_config.authURL, _config.clientId, _config.scope, "urn:ietf:wg:oauth:2.0:oob");
+			var uri = GetAuthenticateRequestURL(_config.authURL, _config.clientId, _config.scope, OAuth2Config.OOB);
 			_authHandler.WebAuthenticate(
 			  uri,
 			  new Uri(_config.oobURL),
@@ -143,9 +141,9 @@ namespace CloudStorageService.OAuth2
 			Uri replacedURL = null;
 			var cts = new CancellationTokenSource();
 			var uriCallback = new Uri(_config.callbackURL);
-			var r = _authHandler.RunLocalCallbackServer(uriCallback, cts.Token, out replacedURL, _config.localPort);
+			var callbackServerTask = _authHandler.RunLocalCallbackServer(uriCallback, cts.Token, out replacedURL, _config.localPort);
 			var uri = GetAuthenticateRequestURL(_config.authURL, _config.clientId, _config.scope, replacedURL.AbsoluteUri);
-			var t = _authHandler.WebAuthenticate(
+			var browserTask = _authHandler.WebAuthenticate(
 			  uri,
 			  uriCallback,
 			  _config.width, _config.height,
@@ -154,7 +152,7 @@ namespace CloudStorageService.OAuth2
 			);
 			// Whichever finishes first, the local callback server or the external browser task,
 			// decides the outcome; cancelling the shared token then stops the other one.
-			Task.Factory.ContinueWhenAnyTCSTask(new[] { r, t }, tcs, task =>
+			Task.Factory.ContinueWhenAnyTCSTask(new[] { callbackServerTask, browserTask }, tcs, task =>
 			{
 				cts.Cancel();
 				if (task.Status == TaskStatus.RanToCompletion)
@@ -176,7 +174,7 @@ namespace CloudStorageService.OAuth2
 		private void CompleteLoginTitleMode(TaskCompletionSource<VoidTaskResult> tcs, string title)
 		{
 			var code = OAuth2API.ParseAuthenticateRedirectTitle(title);
-			CompleteLogin(tcs, WZSecString.ToWZSecString(code), "urn:ietf:wg:oauth:2.0:oob");
+			CompleteLogin(tcs, WZSecString.ToWZSecString(code), OAuth2Config.OOB);
 		}
 
 		/// <summary>
