@@ -36,19 +36,19 @@ namespace CloudStorageService
       string key = MakeKey(serviceName, id);
       ReplaceContext context;
 
-      var cmpTarget = MakeKey(serviceName, newOne.Id);
+      var newKey = MakeKey(serviceName, newOne.Id);
 
       // This id is already in a chain, so update the shared context, which redirects every id in
       // that chain; the new id joins it, so a later replacement of it reaches the whole chain.
       if (map.TryGetValue(key, out context))
       {
         context.newEntry = newOne;
-        map.TryAdd(cmpTarget, context);
+        map.TryAdd(newKey, context);
         return;
       }
 
       // The new entry is already known under its own id, so this old id joins that existing chain.
-      if (map.TryGetValue(cmpTarget, out context))
+      if (map.TryGetValue(newKey, out context))
       {
         context.newEntry = newOne;
         map.Add(key, context);
@@ -59,8 +59,8 @@ namespace CloudStorageService
       map.Add(key, context);
 
       // When the replacement keeps the same id, both keys are equal and adding twice would throw.
-      if (key.CompareTo(cmpTarget) != 0)
-        map.Add(cmpTarget, context);
+      if (key.CompareTo(newKey) != 0)
+        map.Add(newKey, context);
 
     }
 

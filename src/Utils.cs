@@ -122,17 +122,17 @@ namespace CloudStorageService
             }
             else
             {
-                // 0 means pending, 1 means the timer is assigned, and 2 means action1 has run.
+                // 0 means pending, 1 means the timer is assigned, and 2 means runOnce has run.
                 // Exchange to 2 lets only the first of the timer and the cancellation go on.
                 int state = 0;
                 CancellationTokenRegistration ctr = new CancellationTokenRegistration();
                 Timer timer = null;
-                Action action1 = () =>
+                Action runOnce = () =>
                 {
                     int exchange = Interlocked.Exchange(ref state, 2);
                     if (exchange == 2)
                         return;
-                    // The timer is disposed here only when state was 1. If action1 wins before the
+                    // The timer is disposed here only when state was 1. If runOnce wins before the
                     // timer is stored, the CompareExchange below disposes it instead.
                     if (exchange == 1)
                         timer.Dispose();
@@ -148,12 +148,12 @@ namespace CloudStorageService
                     }
                 };
                 if (cancellationToken.CanBeCanceled)
-                    ctr = cancellationToken.Register(action1);
-                if (millisecondsDelay != -1)
+                    ctr = cancellationToken.Register(runOnce);
+                if (millisecondsDelay != Timeout.Infinite)
                 {
-                    // A period of -1 makes the timer fire once. action1 is passed as the timer
+                    // An infinite period makes the timer fire once. runOnce is passed as the timer
                     // state.
-                    timer = new Timer(obj => ((Action)obj)(), action1, millisecondsDelay, -1);
+                    timer = new Timer(obj => ((Action)obj)(), runOnce, millisecondsDelay, Timeout.Infinite);
                     if (Interlocked.CompareExchange(ref state, 1, 0) != 0)
                         timer.Dispose();
                 }
@@ -162,13 +162,11 @@ namespace CloudStorageService
 
         public static string RemoveInvalidCharactersInFileName(string filename)
         {
-            var filenameToEdit = filename;
             // Invalid file name and path characters form one character class. Matches are removed,
             // so a name made only of them becomes empty.
             string re = "[" + Regex.Escape(new string(Path.GetInvalidFileNameChars()) + new string(Path.GetInvalidPathChars())) + "]";
             Regex rgx = new Regex(re);
-            filenameToEdit = rgx.Replace(filenameToEdit, string.Empty);
-            return filenameToEdit;
+            return rgx.Replace(filename, string.Empty);
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace SecureStringOperations
             string[] bufferParts = pattern.Split(new string[] { "[%]" }, StringSplitOptions.None);
             // Starting capacity allows 255 bytes per secret. The stream grows if a secret is
             // longer.
-            MemoryStream outputCode = new MemoryStream((bufferParts.Sum(part => part.Length) + (secretData.Length * 255)));
+            MemoryStream outputStream = new MemoryStream((bufferParts.Sum(part => part.Length) + (secretData.Length * 255)));
 
             int injectionSites = bufferParts.Length - 1;
             int injectCount = (injectionSites < secretData.Length) ? injectionSites : secretData.Length;
@@ -30,18 +30,18 @@ namespace SecureStringOperations
             for (int i = 0; i < bufferParts.Length; i++)
             {
                 byte[] utf8BuffPart = Encoding.UTF8.GetBytes(bufferParts[i].ToCharArray());
-                outputCode.Write(utf8BuffPart, 0, utf8BuffPart.Length);
+                outputStream.Write(utf8BuffPart, 0, utf8BuffPart.Length);
 
                 if (i < injectCount)
                 {
                     byte[] bytes = secretData[i].ToUTF8ByteArray();
-                    outputCode.Write(bytes, 0, bytes.Length);
+                    outputStream.Write(bytes, 0, bytes.Length);
                     Array.Clear(bytes, 0, bytes.Length);
                 }
             }
             // Rewound so the caller reads from the start.
-            outputCode.Seek(0, System.IO.SeekOrigin.Begin);
-            return outputCode;
+            outputStream.Seek(0, System.IO.SeekOrigin.Begin);
+            return outputStream;
         }
 
         /// <summary>

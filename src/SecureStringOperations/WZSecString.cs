@@ -415,13 +415,13 @@ namespace SecureStringOperations
         public static WZSecString UTF8ByteArrayToWZSecString(byte[] byteArray)
         {
             SecureString secEncContent = new SecureString();
-            char[] charrrr = Encoding.UTF8.GetChars(byteArray);
-            foreach (var ch in charrrr)
+            char[] chars = Encoding.UTF8.GetChars(byteArray);
+            foreach (var ch in chars)
             {
                 secEncContent.AppendChar(ch);
             }
             Array.Clear(byteArray, 0, byteArray.Length);
-            Array.Clear(charrrr, 0, charrrr.Length);
+            Array.Clear(chars, 0, chars.Length);
             return new WZSecString(secEncContent);
         }
 
@@ -456,16 +456,16 @@ namespace SecureStringOperations
 
         public static WZSecString ToWZSecString(string regularString)
         {
-            SecureString gw = new SecureString();
+            SecureString secString = new SecureString();
             try
             {
                 foreach (char c in regularString)
                 {
-                    gw.AppendChar(c);
+                    secString.AppendChar(c);
                 }
             }
             catch (NullReferenceException) { } //Ignore null strings
-            return new WZSecString(gw);
+            return new WZSecString(secString);
         }
 
         /// <summary>
