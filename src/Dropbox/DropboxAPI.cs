@@ -303,8 +303,7 @@ namespace CloudStorageService.Dropbox
                         switch (task.Status)
                         {
                             case TaskStatus.RanToCompletion:
-                                var task1 = req.GetJsonResponse<File>(FileSerializer);
-                                task1.ContinueWith(task2 =>
+                                req.GetJsonResponse<File>(FileSerializer).ContinueWith(task2 =>
                                 {
                                     switch (task2.Status)
                                     {
@@ -370,7 +369,7 @@ namespace CloudStorageService.Dropbox
                                                             // observed, so it is not reported later as an
                                                             // unobserved task exception. With no readable error
                                                             // body, only the status code picks the exception.
-                                                            var m = t.Exception;
+                                                            _ = t.Exception;
                                                             switch (code)
                                                             {
                                                                 case HttpStatusCode.Forbidden:
@@ -443,8 +442,7 @@ namespace CloudStorageService.Dropbox
                         switch (task.Status)
                         {
                             case TaskStatus.RanToCompletion:
-                                var task1 = req.GetJsonResponse<File>(FileSerializer);
-                                task1.ContinueWith(task2 =>
+                                req.GetJsonResponse<File>(FileSerializer).ContinueWith(task2 =>
                                 {
                                     switch (task2.Status)
                                     {
@@ -458,8 +456,7 @@ namespace CloudStorageService.Dropbox
                                                 var res = webException.Response as HttpWebResponse;
                                                 if (res != null)
                                                 {
-                                                    var code = res.StatusCode;
-                                                    switch (code)
+                                                    switch (res.StatusCode)
                                                     {
                                                         // The response is disposed because its body is not
                                                         // read.
@@ -533,8 +530,7 @@ namespace CloudStorageService.Dropbox
                         switch (task.Status)
                         {
                             case TaskStatus.RanToCompletion:
-                                var task1 = req.GetJsonResponse<File>(FileSerializer);
-                                task1.ContinueWith(task2 =>
+                                req.GetJsonResponse<File>(FileSerializer).ContinueWith(task2 =>
                                 {
                                     switch (task2.Status)
                                     {
@@ -601,7 +597,7 @@ namespace CloudStorageService.Dropbox
                                                             // Reading Exception marks the failed parse as
                                                             // observed. Without a parsed message, only the
                                                             // status code picks the exception.
-                                                            var m = t.Exception;
+                                                            _ = t.Exception;
                                                             switch (code)
                                                             {
                                                                 case HttpStatusCode.Forbidden:

@@ -55,10 +55,9 @@ namespace CloudStorageService.Dropbox
             return DropboxAPI.AccountInfo(this).ContinueWith<CloudAccountInfo>((task) =>
                 {
                     // Only the display name is read; email is always returned empty.
-                    var userName = task.Result.displayName;
                     return new CloudAccountInfo
                     {
-                        userName = userName,
+                        userName = task.Result.displayName,
                         email = String.Empty
                     };
                 }, TaskContinuationOptions.ExecuteSynchronously);

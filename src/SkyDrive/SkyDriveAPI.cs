@@ -252,29 +252,29 @@ namespace CloudStorageService.SkyDrive
 																	.GetJsonResponse<FolderCreationError>(FolderCreationErrorSerializer)
 																	.ContinueWith(task2 => {
 																		if (task2.Status == TaskStatus.RanToCompletion) {
-																			var ex1 = task2.Result;
+																			var error = task2.Result;
 																			// The error body of a failed POST is read as JSON
 																			// and its errorDetails.code is mapped to a typed
 																			// exception. Codes not listed here become
 																			// CloudUnknownException, which carries the raw code.
-																			if (ex1.errorDetails.code == "resource_already_exists") {
-																				tcs.TrySetException(new CloudDuplicateFileNameException(ex1.errorDetails.message, responseEx));
-																			} else if (ex1.errorDetails.code == "request_parameter_invalid"
-																					|| ex1.errorDetails.code == "request_body_invalid"
-																					|| ex1.errorDetails.code == "request_parameter_missing") {
-																				tcs.TrySetException(new CloudInvaildFileNameException(ex1.errorDetails.message, responseEx));
-																			} else if (ex1.errorDetails.code == "resource_not_found") {
-																				tcs.TrySetException(new CloudFileNotFoundException(ex1.errorDetails.message, null, responseEx));
-																			} else if (ex1.errorDetails.code == "request_parameter_too_large") {
-																				tcs.TrySetException(new CloudNameTooLongException(ex1.errorDetails.message, responseEx));
+																			if (error.errorDetails.code == "resource_already_exists") {
+																				tcs.TrySetException(new CloudDuplicateFileNameException(error.errorDetails.message, responseEx));
+																			} else if (error.errorDetails.code == "request_parameter_invalid"
+																					|| error.errorDetails.code == "request_body_invalid"
+																					|| error.errorDetails.code == "request_parameter_missing") {
+																				tcs.TrySetException(new CloudInvaildFileNameException(error.errorDetails.message, responseEx));
+																			} else if (error.errorDetails.code == "resource_not_found") {
+																				tcs.TrySetException(new CloudFileNotFoundException(error.errorDetails.message, null, responseEx));
+																			} else if (error.errorDetails.code == "request_parameter_too_large") {
+																				tcs.TrySetException(new CloudNameTooLongException(error.errorDetails.message, responseEx));
 																			} else {
-																				tcs.TrySetException(new CloudUnknownException(ex1.errorDetails.message, ex1.errorDetails.code, responseEx));
+																				tcs.TrySetException(new CloudUnknownException(error.errorDetails.message, error.errorDetails.code, responseEx));
 																			}
 																		} else {
 																			// If the error body itself cannot be read, the
 																			// original response failure is reported, not the
 																			// parse failure.
-																			var ex2 = task2.Exception;
+																			_ = task2.Exception;
 																			tcs.TrySetException(task1.Exception.InnerExceptions);
 																		}
 																	}, TaskContinuationOptions.ExecuteSynchronously);
@@ -339,10 +339,9 @@ namespace CloudStorageService.SkyDrive
 										if (webEx != null) {
 											var response = webEx.Response as HttpWebResponse;
 											if (response != null) {
-												var statusCode = response.StatusCode;
 												// Only 404 is mapped. Other HTTP errors fall through
 												// to the raw exceptions below.
-												if (statusCode == HttpStatusCode.NotFound) {
+												if (response.StatusCode == HttpStatusCode.NotFound) {
 													response.Dispose();
 													tcs.TrySetException(new CloudFileNotFoundException(id, webEx));
 													return;
@@ -395,25 +394,25 @@ namespace CloudStorageService.SkyDrive
 																	.GetJsonResponse<FolderCreationError>(FolderCreationErrorSerializer)
 																	.ContinueWith(task2 => {
 																		if (task2.Status == TaskStatus.RanToCompletion) {
-																			var cd = task2.Result;
+																			var error = task2.Result;
 																			// This uses the same code-to-exception mapping as
 																			// CreateFolder, except that
 																			// "request_parameter_missing" is not treated as an
 																			// invalid name and falls to CloudUnknownException.
-																			if (cd.errorDetails.code == "resource_already_exists") {
-																				tcs.TrySetException(new CloudDuplicateFileNameException(cd.errorDetails.message, responseEx));
-																			} else if (cd.errorDetails.code == "request_parameter_invalid"
-																					|| cd.errorDetails.code == "request_body_invalid") {
-																				tcs.TrySetException(new CloudInvaildFileNameException(cd.errorDetails.message, responseEx));
-																			} else if (cd.errorDetails.code == "resource_not_found") {
-																				tcs.TrySetException(new CloudFileNotFoundException(cd.errorDetails.message, null, responseEx));
-																			} else if (cd.errorDetails.code == "request_parameter_too_large") {
-																				tcs.TrySetException(new CloudNameTooLongException(cd.errorDetails.message, responseEx));
+																			if (error.errorDetails.code == "resource_already_exists") {
+																				tcs.TrySetException(new CloudDuplicateFileNameException(error.errorDetails.message, responseEx));
+																			} else if (error.errorDetails.code == "request_parameter_invalid"
+																					|| error.errorDetails.code == "request_body_invalid") {
+																				tcs.TrySetException(new CloudInvaildFileNameException(error.errorDetails.message, responseEx));
+																			} else if (error.errorDetails.code == "resource_not_found") {
+																				tcs.TrySetException(new CloudFileNotFoundException(error.errorDetails.message, null, responseEx));
+																			} else if (error.errorDetails.code == "request_parameter_too_large") {
+																				tcs.TrySetException(new CloudNameTooLongException(error.errorDetails.message, responseEx));
 																			} else {
-																				tcs.TrySetException(new CloudUnknownException(cd.errorDetails.message, cd.errorDetails.code, responseEx));
+																				tcs.TrySetException(new CloudUnknownException(error.errorDetails.message, error.errorDetails.code, responseEx));
 																			}
 																		} else {
-																			var ex2 = task2.Exception;
+																			_ = task2.Exception;
 																			tcs.TrySetException(task1.Exception.InnerException);
 																		}
 																	}, TaskContinuationOptions.ExecuteSynchronously);
@@ -588,10 +587,9 @@ namespace CloudStorageService.SkyDrive
 							.ContinueWith(task => {
 								switch (task.Status) {
 									case TaskStatus.RanToCompletion:
-										var task2 = req.GetJsonResponse<File>(FileSerializer);
 										// SetResult, unlike TrySetResult, throws if the task has
 										// already completed.
-										task2.ContinueWithTCS(tcs, result => tcs.SetResult(result.id));
+										req.GetJsonResponse<File>(FileSerializer).ContinueWithTCS(tcs, result => tcs.SetResult(result.id));
 										break;
 									case TaskStatus.Faulted:
 										var webEx = task.Exception.InnerException as WebException;

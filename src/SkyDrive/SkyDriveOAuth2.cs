@@ -30,8 +30,8 @@ namespace CloudStorageService.SkyDrive
             // passed as window size values.
             return new OAuth2.OAuth2Config(AuthURL, TokenURL, null, callbackURL, clientId, SecureStringOperations.WZSecString.ToWZSecString(secret),
                                             new[] { BasicScope, OfflineAccessScope, EmailScope, 
-                                            "wl.skydrive_update", 
-                                            "wl.contacts_skydrive", }, 520, 770, false);
+                                            SkyDriveAPI.SkyDriveUpdateScope, 
+                                            SkyDriveAPI.ContactsSkyDriveScope, }, 520, 770, false);
         }
     }
 }
