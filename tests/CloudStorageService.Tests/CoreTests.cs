@@ -96,7 +96,7 @@ namespace CloudStorageService.Tests
 
             var cts = new CancellationTokenSource();
             var cancelled = new ManualResetEventSlim();
-            Utils.DelayExecute(-1, cts.Token, () => runs++, () => { Interlocked.Increment(ref cancels); cancelled.Set(); });
+            Utils.DelayExecute(Timeout.Infinite, cts.Token, () => runs++, () => { Interlocked.Increment(ref cancels); cancelled.Set(); });
             cts.Cancel();
             Assert.True(cancelled.Wait(5000));
             Thread.Sleep(100);

@@ -12,7 +12,7 @@ using static CloudStorageService.Tests.StoreJobs;
 namespace CloudStorageService.Tests
 {
     /// <summary>
-    /// The jobs of DESIGN.md on Google Drive, through CloudServiceFactory and the stubs.
+    /// The jobs on Google Drive, through CloudServiceFactory and the stubs.
     /// </summary>
     public class GoogleDriveTests
     {

@@ -11,7 +11,7 @@ using static CloudStorageService.Tests.StoreJobs;
 namespace CloudStorageService.Tests
 {
     /// <summary>
-    /// The jobs of DESIGN.md on SkyDrive, through CloudServiceFactory and the stubs.
+    /// The jobs on SkyDrive, through CloudServiceFactory and the stubs.
     /// </summary>
     public class SkyDriveTests
     {
